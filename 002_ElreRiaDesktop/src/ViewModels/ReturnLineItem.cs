@@ -1,0 +1,62 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using ElreRia.Application;
+using ElreRia.Domain;
+
+namespace ElreRia.Desktop.ViewModels
+{
+    /// <summary>A sold line together with the quantity the cashier enters.</summary>
+    public sealed partial class ReturnLineItem : ObservableObject
+    {
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(Quantity), nameof(Amount), nameof(IsInvalid))]
+        private string _quantityText;
+
+        [ObservableProperty]
+        private bool _restock;
+
+        public ReturnLineItem(SaleLine line)
+        {
+            Line = line;
+            _quantityText = "0";
+            _restock = true;
+        }
+
+        public SaleLine Line { get; }
+
+        /// <summary>Quantity that can still be returned.</summary>
+        public decimal Remaining => Line.Quantity - Line.ReturnedQuantity;
+
+        /// <summary>Whether something remains to return.</summary>
+        public bool CanReturn => Remaining > 0;
+
+        /// <summary>Returned quantity, if the entry is valid.</summary>
+        public decimal? Quantity
+            => ImportService.TryParseDecimal(QuantityText, out decimal value) ? value : (decimal?)null;
+
+        /// <summary>True when the quantity is incorrect.</summary>
+        public bool IsInvalid
+            => Quantity is not { } q || q < 0 || q > Remaining;
+
+        /// <summary>Amount restored to the customer.</summary>
+        public decimal Amount
+        {
+            get
+            {
+                // An invalid, empty or zero entry refunds nothing, and a line with zero quantity
+                // is skipped so the division cannot fail.
+                if (IsInvalid || Quantity is not { } q || q == 0 || Line.Quantity == 0) return 0;
+
+                // When the whole remainder is returned, what is left of the total is restored exactly.
+                if (q == Remaining)
+                    return Line.LineTotal - Money.Round(Line.LineTotal * Line.ReturnedQuantity / Line.Quantity);
+
+                // The share is rounded on its own; for example, 1 of 3 units on a total of 100
+                // refunds Money.Round(33.33…).
+                return Money.Round(Line.LineTotal * q / Line.Quantity);
+            }
+        }
+
+        /// <summary>Fills in the whole of what remains to be returned.</summary>
+        public void ReturnAll() => QuantityText = Remaining.ToString("0.###");
+    }
+}
