@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using ElreRia.Domain;
+using ElreRia.Infrastructure;
 
 namespace ElreRia.Application;
 
@@ -68,7 +69,7 @@ public sealed class CashService(IDbContextFactory<ElreRia.Infrastructure.ElreRia
         decimal Sum(PaymentKind k) => sales.Where(x => x.PaymentMethod?.Kind == k).Sum(x => x.Total);
         // Only cash refunds are summed, since card or other refunds never leave the drawer.
         var refundCash = await db.SaleReturns.AsNoTracking()
-            .Where(r => r.CashSessionId == sessionId && r.RefundKind == RefundKind.Cash)
+            .Where(r => r.CashSessionId == sessionId && r.RefundKind == PaymentKind.Cash)
             .Select(r => r.RefundAmount).ToListAsync();
         return new CashSummary(cs, Sum(PaymentKind.Cash), Sum(PaymentKind.Card), Sum(PaymentKind.Other), refundCash.Sum(), cs.ExpensesList.Sum(e => e.Amount), sales.Count);
     }

@@ -6,6 +6,9 @@ namespace ElreRia.Application;
 public enum ImportRowStatus
 {
     Ok,
+    Ready = Ok,
     Error,
-    Duplicate
+    Invalid = Error,
+    Duplicate,
+    DuplicateCode = Duplicate,
 }

@@ -10,5 +10,6 @@ public enum PeriodKind
     Week,
     Month,
     Year,
+    Last30Days,
     Custom
 }

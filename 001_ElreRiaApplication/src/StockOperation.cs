@@ -6,7 +6,10 @@ namespace ElreRia.Application;
 public enum StockOperation
 {
     Entry,
+    In = Entry,
     Exit,
+    Out = Exit,
     Correction,
+    Adjust = Correction,
     Inventory
 }

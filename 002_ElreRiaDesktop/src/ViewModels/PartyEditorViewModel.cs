@@ -2,7 +2,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElreRia.Application;
-using ElreRia.Desktop.Support;
 using ElreRia.Domain;
 
 namespace ElreRia.Desktop.ViewModels;

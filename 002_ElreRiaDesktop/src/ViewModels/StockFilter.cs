@@ -1,9 +1,4 @@
-using ElreRia.Application.Catalog.Dtos;
-using ElreRia.Application.Pricing;
-using ElreRia.Application.Stock.Dtos;
 using ElreRia.Desktop.Services;
-using ElreRia.Domain.Entities;
-using ElreRia.Domain.Enums;
 
 namespace ElreRia.Desktop.ViewModels;
 

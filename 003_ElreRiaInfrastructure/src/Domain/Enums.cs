@@ -1,0 +1,101 @@
+namespace ElreRia.Domain;
+
+/// <summary>
+/// Rights of an account. Several names stand for one right because the screens were written with
+/// different words for it; each alias carries the canonical value.
+/// </summary>
+[Flags]
+public enum Permission
+{
+    None = 0,
+    Sales = 1 << 0,
+    Sell = Sales,
+    PosSell = Sales,
+    ApplyDiscount = 1 << 1,
+    PosDiscount = ApplyDiscount,
+    Reprint = 1 << 2,
+    Cancel = 1 << 3,
+    Returns = 1 << 4,
+    SalesHistory = 1 << 5,
+    ViewHistory = SalesHistory,
+    ViewOwnSales = SalesHistory,
+    ViewCatalog = 1 << 6,
+    CatalogRead = ViewCatalog,
+    ViewProducts = ViewCatalog,
+    ManageCatalog = 1 << 7,
+    ManageProducts = ManageCatalog,
+    ProductsManage = ManageCatalog,
+    CatalogWrite = ManageCatalog,
+    ReferencesManage = ManageCatalog,
+    Stock = 1 << 8,
+    ManageStock = Stock,
+    ViewStock = Stock,
+    Purchases = 1 << 9,
+    ManagePurchases = Purchases,
+    ReceivePurchases = Purchases,
+    ManageSuppliers = 1 << 10,
+    ViewCustomers = 1 << 11,
+    ManageCustomers = ViewCustomers,
+    Customers = ViewCustomers,
+    CashManage = 1 << 12,
+    UseCashRegister = CashManage,
+    CashSession = CashManage,
+    ViewReports = 1 << 13,
+    Reports = ViewReports,
+    SeeCost = 1 << 14,
+    ViewCost = SeeCost,
+    Settings = 1 << 15,
+    ManageSettings = Settings,
+    SellAndDiscount = Sales | ApplyDiscount,
+    PrintBarcodeLabels = SellAndDiscount,
+    All = (1 << 16) - 1,
+}
+
+public enum StockMovementType
+{
+    Sale,
+    SaleVoid,
+    CancellationIn = SaleVoid,
+    SaleReturn,
+    Return = SaleReturn,
+    Purchase,
+    AdjustmentIn,
+    Restock = AdjustmentIn,
+    AdjustmentOut,
+    Correction,
+    Adjustment = Correction,
+    Inventory,
+    InventoryCount = Inventory,
+    OpeningStock,
+    Initial = OpeningStock,
+    ReceiptAdjustment = OpeningStock,
+}
+
+public enum StockState
+{
+    InStock,
+    Normal = InStock,
+    Healthy = InStock,
+    Low,
+    OutOfStock,
+    Out = OutOfStock,
+}
+
+public enum SizeGridKind
+{
+    Clothing,
+    VetementStandard = Clothing,
+    Shoes,
+    Kids,
+    Suits,
+    OneSize,
+    Custom,
+}
+
+public enum Gender { Unisex, Men, Women, Kids }
+
+public enum SaleStatus { Draft, Held, Completed, Cancelled }
+
+public enum PaymentKind { Cash, Card, Other }
+
+public enum ReturnType { Refund, Exchange }
