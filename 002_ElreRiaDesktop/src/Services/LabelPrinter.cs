@@ -8,6 +8,7 @@ using System.Windows.Shapes;
 using Microsoft.Extensions.Logging;
 using ElreRia.Application;
 using ElreRia.Domain;
+using Size = System.Windows.Size;
 
 namespace ElreRia.Desktop.Services;
 

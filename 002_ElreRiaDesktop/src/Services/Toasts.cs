@@ -4,7 +4,6 @@ using System.Windows.Threading;
 
 namespace ElreRia.Desktop.Services;
 
-public enum ToastKind { Info, Success, Warning, Error }
 
 /// <summary>A transient notification shown in the shell's toast stack.</summary>
 public sealed record Toast(string Message, ToastKind Kind)

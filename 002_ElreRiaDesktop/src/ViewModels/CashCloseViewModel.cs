@@ -61,6 +61,8 @@ public sealed partial class CashCloseViewModel : DialogViewModelBase
     /// <summary>The counted amount, or <c>null</c> while none has been keyed in.</summary>
     private decimal? Counted => ImportService.TryParseDecimal(CountedText, out var parsed) && parsed >= 0 ? parsed : null;
 
+    public bool HasCounted => Counted is not null;
+
     /// <summary>The difference once something has been counted in.</summary>
     public decimal? Difference => Counted is { } counted ? counted - Expected : null;
 
