@@ -29,7 +29,7 @@ public sealed class StockService(IDbContextFactory<ElreRiaDbContext> f, UserSess
         var (delta, type) = op switch
         {
             StockOperation.Entry when quantity > 0 => (quantity, StockMovementType.Restock),
-            StockOperation.Exit when quantity > 0 => (-quantity, StockMovementType.Sale),
+            StockOperation.Exit when quantity > 0 => (-quantity, StockMovementType.AdjustmentOut),
             StockOperation.Correction when quantity != 0 => (quantity, StockMovementType.Adjustment),
             StockOperation.Inventory when quantity >= 0 => (quantity - variant.Quantity, StockMovementType.InventoryCount),
             _ => throw new BusinessException("Quantité invalide.")
