@@ -63,8 +63,9 @@ public sealed class CashService(IDbContextFactory<ElreRia.Infrastructure.ElreRia
         await using var db = await DbAsync();
         var cs = await db.CashSessions.AsNoTracking().Include(x => x.OpenedBy).Include(x => x.ClosedBy).Include(x => x.ExpensesList)
             .FirstAsync(x => x.Id == sessionId);
+        // Cancelled sales stay in: their cash came in, and the cancellation's refund takes it back out.
         var sales = await db.Sales.AsNoTracking().Include(x => x.PaymentMethod)
-            .Where(x => x.CashSessionId == sessionId && x.Status != SaleStatus.Cancelled).ToListAsync();
+            .Where(x => x.CashSessionId == sessionId).ToListAsync();
         // Sales with no payment method match no kind, so they count in SaleCount but in no total.
         decimal Sum(PaymentKind k) => sales.Where(x => x.PaymentMethod?.Kind == k).Sum(x => x.Total);
         // Only cash refunds are summed, since card or other refunds never leave the drawer.
