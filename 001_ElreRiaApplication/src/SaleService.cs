@@ -347,7 +347,7 @@ public sealed class SaleService : ServiceBase
         if (cancel)
         {
             sale.Status = SaleStatus.Cancelled;
-            sale.CancelledAt = Now;
+            sale.CancelledAt = ret.CreatedAt;
             sale.CancelledById = user.Id;
             sale.CancelReason = req.Reason.Trim();
         }

@@ -34,7 +34,9 @@ public class ReportTests
         await Till.SellAsync(app, null, new SaleRequestLine(jeans.Id, 2, 0));                 // 8000, cost 4000
         await auth.LoginAsync("patron", "secret");
         var third = await Till.SellAsync(app, null, new SaleRequestLine(shirt.Id, 1, 0));     // 2500, cancelled
+        app.Clock.Step = TimeSpan.FromMilliseconds(1);
         await sales.CancelAsync(third.Id, "Erreur de saisie");
+        app.Clock.Step = TimeSpan.Zero;
         await sales.ReturnAsync(new ReturnRequest(first.Id, [new(first.Lines[0].Id, 1, true)], ReturnType.Refund, "Taille"));
 
         var now = app.Clock.GetLocalNow().DateTime;

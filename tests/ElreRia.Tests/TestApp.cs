@@ -72,7 +72,9 @@ public sealed class TestApp : IAsyncDisposable
 public sealed class TestClock : TimeProvider
 {
     public DateTimeOffset Now { get; set; } = new(2026, 3, 10, 9, 0, 0, TimeSpan.Zero);
-    public override DateTimeOffset GetUtcNow() => Now;
+    /// <summary>Moves the clock on at each read, as a real one does between two reads.</summary>
+    public TimeSpan Step { get; set; }
+    public override DateTimeOffset GetUtcNow() => (Now += Step) - Step;
     public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
     public void Advance(TimeSpan by) => Now += by;
 }
