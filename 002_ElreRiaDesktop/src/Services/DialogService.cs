@@ -17,7 +17,7 @@ public sealed class DialogService
         var window = new DialogWindow { DataContext = vm, Owner = owner };
         // Setting DialogResult throws if the window was not shown modally; closing it then still
         // dismisses the dialog.
-        vm.CloseRequested += result =>
+        vm.CloseRequested += (_, result) =>
         {
             try { window.DialogResult = result; }
             catch (InvalidOperationException) { window.Close(); }
@@ -46,7 +46,7 @@ public sealed class DialogService
     {
         // The prefill drops trailing zeros and rounds to two decimals in the current culture, e.g.
         // 12.50 becomes "12.5" and 3.456 becomes "3.46".
-        var vm = new PromptDialogViewModel(title, message, label, initial?.ToString("0.##") ?? "", true) { Numeric = true };
+        var vm = new PromptDialogViewModel(title, message, label, initial?.ToString("0.##") ?? "", true, false) { Numeric = true };
         return Show(vm) == true ? vm.Number : null;
     }
 

@@ -70,7 +70,7 @@ public sealed partial class CategoriesViewModel : ViewModelBase, INavigable
         var activate = !category.IsActive;
         if (!activate && !Dialogs.Confirm("Désactiver la catégorie",
                 $"Désactiver « {category.Name} » ? Elle ne sera plus proposée sur l'accueil ni dans les fiches produits. " +
-                "Les produits existants sont conservés.", "Désactiver", isDanger: true))
+                "Les produits existants sont conservés.", "Désactiver", danger: true))
             return;
 
         await RunAsync(async () =>

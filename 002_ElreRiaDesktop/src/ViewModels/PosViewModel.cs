@@ -408,7 +408,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     private void CancelTicket()
     {
         if (Cart.IsEmpty) return;
-        if (Dialogs.Confirm("Annuler le ticket", "Vider le ticket en cours ? Aucune vente n'a encore été enregistrée.", "Vider le ticket", destructive: true))
+        if (Dialogs.Confirm("Annuler le ticket", "Vider le ticket en cours ? Aucune vente n'a encore été enregistrée.", "Vider le ticket", danger: true))
         {
             Cart.Clear();
             LastScanMessage = null;

@@ -112,7 +112,7 @@ public sealed partial class PurchaseEditorViewModel(
         // Stock must come only from this purchase, so the new product is created without an
         // opening quantity.
         editor.AllowInitialQuantity = false;
-        await editor.LoadAsync(barcode: code);
+        await editor.LoadAsync(null, code);
         if (Dialogs.Show(editor) == true)
         {
             // The editor does not hand back the variant, so the code is looked up again; if that

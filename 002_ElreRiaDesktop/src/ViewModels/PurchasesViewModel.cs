@@ -51,7 +51,7 @@ public sealed partial class PurchasesViewModel(PurchaseService purchases, Catalo
         if (!Dialogs.Confirm("Supprimer l'achat",
             $"Supprimer définitivement l'achat {p.Number} ({Money.Format(p.Total, "DA")}) ?\n\n" +
             "Les quantités de cette facture seront retirées du stock.",
-            "Supprimer", destructive: true)) return;
+            "Supprimer", danger: true)) return;
         // The list is reloaded only when the deletion succeeded, so a failed delete leaves the
         // displayed invoices unchanged.
         if (await RunAsync(() => _admin.DeletePurchaseAsync(p.Id), $"Achat {p.Number} supprimé, stock corrigé."))

@@ -54,6 +54,9 @@ namespace ElreRia.Desktop.ViewModels
 
         public bool IsCustom => Kind == PeriodKind.Custom;
 
+        /// <summary>The report carries profit only for a reader who may see costs.</summary>
+        public bool ShowProfit => Report?.GrossProfit is not null;
+
         public Task OnNavigatedToAsync(object? parameter) => LoadAsync();
 
         partial void OnKindChanged(PeriodKind value)
@@ -133,6 +136,27 @@ namespace ElreRia.Desktop.ViewModels
                     else ExportService.ToExcel(path, title, summary, sections);
                 });
             }, "Rapport exporté.");
+        }
+
+        /// <summary>The report's tables for export; amounts stay numbers so a workbook can sum them.</summary>
+        private static List<ExportService.Section> Sections(SalesReport r)
+        {
+            bool profit = r.GrossProfit is not null;
+            var productHeaders = new List<string> { "Article", "Quantité", "Chiffre d'affaires (DA)" };
+            if (profit) productHeaders.Add("Bénéfice (DA)");
+            List<IReadOnlyList<object?>> Products(IEnumerable<ProductStat> stats) => stats
+                .Select(p => (IReadOnlyList<object?>)(profit
+                    ? [p.Name, p.Quantity, p.Revenue, p.Profit]
+                    : [p.Name, p.Quantity, p.Revenue])).ToList();
+            return
+            [
+                new("Ventes par jour", ["Jour", "Chiffre d'affaires (DA)"],
+                    r.Daily.Select(d => (IReadOnlyList<object?>)[d.Day.ToString("dd/MM/yyyy"), d.Revenue]).ToList()),
+                new("Meilleures ventes", productHeaders, Products(r.TopProducts)),
+                new("Moins vendus", productHeaders, Products(r.LeastSold)),
+                new("Employés", ["Employé", "Ventes", "Chiffre d'affaires (DA)", "Annulations", "Retours"],
+                    r.Employees.Select(e => (IReadOnlyList<object?>)[e.Name, e.SalesCount, e.Revenue, e.Cancellations, e.Returns]).ToList()),
+            ];
         }
 
         private static List<(string Label, string Value)> Summary(SalesReport r)

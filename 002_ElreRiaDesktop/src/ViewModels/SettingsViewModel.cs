@@ -326,7 +326,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, INavigable
             Toasts.Warning("Enregistrez les paramètres pour imprimer sur l'imprimante sélectionnée.");
             return;
         }
-        if (await printer.PrintReceiptAsync(Receipt.Test(s), silent: false))
+        if (await printer.PrintReceiptAsync(Receipt.Test(s), automatic: false))
             Toasts.Success("Ticket de test envoyé à l'imprimante.");
     });
 

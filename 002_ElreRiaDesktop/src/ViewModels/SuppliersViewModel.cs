@@ -54,7 +54,7 @@ public sealed partial class SuppliersViewModel : ViewModelBase, INavigable
             return;
         }
 
-        if (!Dialogs.Confirm("Supprimer le fournisseur", $"Supprimer définitivement « {supplier.Name} » ?", "Supprimer", destructive: true))
+        if (!Dialogs.Confirm("Supprimer le fournisseur", $"Supprimer définitivement « {supplier.Name} » ?", "Supprimer", danger: true))
         {
             return;
         }

@@ -170,7 +170,7 @@ public sealed partial class ColorOption : ObservableObject
 {
     private readonly Action _changed;
 
-    public ColorOption(Color color, Action changed)
+    public ColorOption(Color? color, Action changed)
     {
         _changed = changed;
         Color = color;

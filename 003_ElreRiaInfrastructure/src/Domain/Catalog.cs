@@ -86,6 +86,8 @@ public sealed class Product
     public List<ProductVariant> Variants { get; set; } = new();
 
     public decimal StockValue => Variants.Where(v => v.IsActive).Sum(v => v.StockValue);
+    /// <summary>The worst state of its active variants (the enum runs from best to worst).</summary>
+    public StockState State => Variants.Where(v => v.IsActive).Select(v => v.State).DefaultIfEmpty(StockState.InStock).Max();
 }
 
 public sealed class ProductVariant

@@ -99,3 +99,27 @@ public enum SaleStatus { Draft, Held, Completed, Cancelled }
 public enum PaymentKind { Cash, Card, Other }
 
 public enum ReturnType { Refund, Exchange }
+
+/// <summary>The canonical single rights with their French labels, in the order of the rights matrix.</summary>
+public static class PermissionCatalog
+{
+    public static readonly IReadOnlyList<(Permission, string)> Items =
+    [
+        (Permission.Sales, "Vendre à la caisse"),
+        (Permission.ApplyDiscount, "Accorder des remises"),
+        (Permission.Reprint, "Réimprimer un ticket"),
+        (Permission.Cancel, "Annuler une vente"),
+        (Permission.Returns, "Retours et échanges"),
+        (Permission.SalesHistory, "Historique des ventes"),
+        (Permission.ViewCatalog, "Consulter les articles"),
+        (Permission.ManageCatalog, "Gérer les articles et référentiels"),
+        (Permission.Stock, "Gérer le stock"),
+        (Permission.Purchases, "Achats"),
+        (Permission.ManageSuppliers, "Fournisseurs"),
+        (Permission.ViewCustomers, "Clients"),
+        (Permission.CashManage, "Caisse (ouverture, dépenses, clôture)"),
+        (Permission.ViewReports, "Rapports"),
+        (Permission.SeeCost, "Voir les prix d'achat et les marges"),
+        (Permission.Settings, "Paramètres"),
+    ];
+}

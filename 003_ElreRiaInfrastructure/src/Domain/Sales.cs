@@ -110,6 +110,8 @@ public sealed class CashSession
     public decimal? Difference { get; set; }
     public string? Notes { get; set; }
     public List<CashExpense> ExpensesList { get; set; } = new();
+
+    public bool IsOpen => ClosedAt == null;
 }
 
 public sealed class CashExpense
