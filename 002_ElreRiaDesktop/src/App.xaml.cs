@@ -51,7 +51,10 @@ public partial class App : System.Windows.Application
 
     private static ServiceProvider BuildServices()
     {
-        var services = new ServiceCollection().AddElreRiaCore(new AppPaths()).AddLogging();
+        var paths = new AppPaths();
+        // EF Core logs every command at Information; only its warnings reach the file.
+        var services = new ServiceCollection().AddElreRiaCore(paths)
+            .AddLogging(b => b.AddProvider(new FileLoggerProvider(paths.LogsDir)).AddFilter("Microsoft", LogLevel.Warning));
         services.AddSingleton<Toasts>();
         services.AddSingleton<DialogService>();
         services.AddSingleton<Navigator>();
