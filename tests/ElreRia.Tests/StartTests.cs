@@ -21,9 +21,14 @@ public class StartTests
             Assert.Contains(await db.Sizes.Select(s => s.Label).ToListAsync(), l => l == "TU");
             Assert.Equal("wal", await db.Database.SqlQueryRaw<string>("PRAGMA journal_mode").ToListAsync() is [var m] ? m : null);
         }
+        // First run, as SetupViewModel does it: shop details, owner account, signed in.
+        var shop = await app.Get<SettingsService>().GetAsync();
+        shop.ShopName = "Boutique Lina";
+        await app.Get<SettingsService>().SaveInternalAsync(shop);
         await app.OwnerAsync();
 
         await app.RestartAsync();
+        Assert.Equal("Boutique Lina", (await app.Get<SettingsService>().GetAsync()).ShopName);
         Assert.True(await app.Get<AuthService>().HasOwnerAsync());
         Assert.Equal(3, (await app.Get<AuthService>().ListRolesAsync()).Count);
         Assert.Empty(app.Get<BackupService>().List());
