@@ -8,12 +8,9 @@ namespace ElreRia.Tests;
 
 public class AdminTests
 {
-    private static Task<ElreRiaDbContext> DbAsync(TestApp app) =>
-        app.Get<IDbContextFactory<ElreRiaDbContext>>().CreateDbContextAsync();
-
     private static async Task<(decimal Quantity, decimal? Cost)> StockAsync(TestApp app, int variantId)
     {
-        await using var db = await DbAsync(app);
+        await using var db = await app.DbAsync();
         return await db.ProductVariants.Where(v => v.Id == variantId).Select(v => ValueTuple.Create(v.Quantity, v.PurchasePrice)).SingleAsync();
     }
 
@@ -90,7 +87,7 @@ public class AdminTests
         Assert.Equal([amine.Id], (await catalog.ListCustomersAsync("0661")).Select(c => c.Id));
         Assert.Equal([sara.Id], (await catalog.ListCustomersAsync("sar")).Select(c => c.Id));
         await app.Get<CashService>().OpenAsync(0);
-        var sale = await Till.SellAsync(app, amine.Id, new SaleRequestLine(scarf.Variants[0].Id, 1, 0));
+        var sale = await app.SellAsync(amine.Id, new SaleRequestLine(scarf.Variants[0].Id, 1, 0));
         Assert.Equal(sale.Id, Assert.Single(await catalog.CustomerHistoryAsync(amine.Id)).Id);
         await Assert.ThrowsAsync<BusinessException>(() => admin.DeleteCustomerAsync(amine.Id));
         await admin.DeleteCustomerAsync(sara.Id);
@@ -184,7 +181,7 @@ public class AdminTests
         await backups.RestoreAsync(usb);
         Assert.Equal(3, backups.List().Count);   // the copy taken before restoring
         await app.RestartAsync();
-        await using (var db = await DbAsync(app))
+        await using (var db = await app.DbAsync())
             Assert.Equal(["Chemise"], await db.Products.Select(p => p.Name).ToListAsync());
         await app.Get<AuthService>().LoginAsync("patron", "secret");
 
@@ -201,7 +198,7 @@ public class AdminTests
             await cmd.ExecuteNonQueryAsync();
         }
         await Assert.ThrowsAsync<InvalidOperationException>(() => app.Get<BackupService>().RestoreAsync(other));
-        await using (var db = await DbAsync(app))
+        await using (var db = await app.DbAsync())
             Assert.Equal(1, await db.Products.CountAsync());
     }
 
@@ -218,7 +215,7 @@ public class AdminTests
         var cash = app.Get<CashService>();
         await cash.OpenAsync(100);
         await cash.AddExpenseAsync(50, "Café");
-        var sale = await Till.SellAsync(app, customer.Id, new SaleRequestLine(shirt.Id, 2, 0));
+        var sale = await app.SellAsync(customer.Id, new SaleRequestLine(shirt.Id, 2, 0));
         await app.Get<SaleService>().ReturnAsync(new ReturnRequest(sale.Id, [new(sale.Lines[0].Id, 1, true)], ReturnType.Refund, "Taille"));
         var cart = new Cart();
         cart.Add(shirt);
@@ -230,7 +227,7 @@ public class AdminTests
         var backup = await admin.ResetActivityAsync();
 
         Assert.Equal("ok", await DatabaseInitializer.IntegrityCheckAsync(backup));
-        await using (var db = await DbAsync(app))
+        await using (var db = await app.DbAsync())
         {
             Assert.Equal((0, 0, 0, 0, 0), (await db.Sales.CountAsync(), await db.SaleReturns.CountAsync(),
                 await db.Purchases.CountAsync(), await db.CashSessions.CountAsync(), await db.StockMovements.CountAsync()));
@@ -242,8 +239,8 @@ public class AdminTests
         // Numbering starts again.
         await cash.OpenAsync(0);
         await app.Get<PurchaseService>().CreateAsync(new PurchaseRequest(null, null, DateTime.Today, null, [new(shirt.Id, 1, 1000)]));
-        Assert.Equal("V2026-000001", (await Till.SellAsync(app, null, new SaleRequestLine(shirt.Id, 1, 0))).Number);
-        await using (var db = await DbAsync(app))
+        Assert.Equal("V2026-000001", (await app.SellAsync(null, new SaleRequestLine(shirt.Id, 1, 0))).Number);
+        await using (var db = await app.DbAsync())
             Assert.Equal(0m, await db.ProductVariants.Where(v => v.Id == shirt.Id).Select(v => v.Quantity).SingleAsync());
         // The backup holds the activity as it was.
         await using var copy = new ElreRiaDbContext(new DbContextOptionsBuilder<ElreRiaDbContext>().UseSqlite($"Data Source={backup};Pooling=False").Options);

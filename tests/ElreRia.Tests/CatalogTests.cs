@@ -10,7 +10,7 @@ public class CatalogTests
 {
     private static async Task<List<StockMovement>> MovementsAsync(TestApp app)
     {
-        await using var db = await app.Get<IDbContextFactory<ElreRiaDbContext>>().CreateDbContextAsync();
+        await using var db = await app.DbAsync();
         return await db.StockMovements.AsNoTracking().OrderBy(m => m.Id).ToListAsync();
     }
 
@@ -98,8 +98,7 @@ public class CatalogTests
         var unused = await app.ProductAsync("Pull", 900, 2000, 5, "S", "M");
         var sold = await app.ProductAsync("Robe", 1500, 3500, 5, "M");
         await app.Get<CashService>().OpenAsync(0);
-        var cash = (await app.Get<SaleService>().PaymentMethodsAsync()).First(m => m.Kind == PaymentKind.Cash);
-        await app.Get<SaleService>().CompleteAsync(new SaleRequest(Guid.NewGuid(), [new(sold.Variants[0].Id, 1, 0)], cash.Id, 3500));
+        await app.SellAsync(null, new SaleRequestLine(sold.Variants[0].Id, 1, 0));
 
         await admin.DeleteProductAsync(unused.Id);
         var catalog = app.Get<CatalogService>();

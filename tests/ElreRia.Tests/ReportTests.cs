@@ -3,17 +3,6 @@ using ElreRia.Domain;
 
 namespace ElreRia.Tests;
 
-/// <summary>The till as the program uses it: cash paid, generous amount handed over.</summary>
-internal static class Till
-{
-    public static async Task<Sale> SellAsync(TestApp app, int? customerId, params SaleRequestLine[] lines)
-    {
-        var sales = app.Get<SaleService>();
-        var cash = (await sales.PaymentMethodsAsync()).First(m => m.Kind == PaymentKind.Cash);
-        return await sales.CompleteAsync(new SaleRequest(Guid.NewGuid(), lines, cash.Id, 1_000_000, customerId));
-    }
-}
-
 public class ReportTests
 {
     [Fact]
@@ -27,13 +16,13 @@ public class ReportTests
         await app.ProductAsync("Pull", 500, 1000, 3, "L");
         await app.Get<CashService>().OpenAsync(0);
         var day1 = app.Clock.GetLocalNow().DateTime.Date;
-        var first = await Till.SellAsync(app, null, new SaleRequestLine(shirt.Id, 2, 200));   // 4800, cost 2000
+        var first = await app.SellAsync(null, new SaleRequestLine(shirt.Id, 2, 200));   // 4800, cost 2000
 
         app.Clock.Advance(TimeSpan.FromDays(1));
         await app.EmployeeAsync(Permission.Sales);
-        await Till.SellAsync(app, null, new SaleRequestLine(jeans.Id, 2, 0));                 // 8000, cost 4000
+        await app.SellAsync(null, new SaleRequestLine(jeans.Id, 2, 0));                 // 8000, cost 4000
         await auth.LoginAsync("patron", "secret");
-        var third = await Till.SellAsync(app, null, new SaleRequestLine(shirt.Id, 1, 0));     // 2500, cancelled
+        var third = await app.SellAsync(null, new SaleRequestLine(shirt.Id, 1, 0));     // 2500, cancelled
         app.Clock.Step = TimeSpan.FromMilliseconds(1);
         await sales.CancelAsync(third.Id, "Erreur de saisie");
         app.Clock.Step = TimeSpan.Zero;
@@ -68,11 +57,11 @@ public class ReportTests
         await app.OwnerAsync();
         var shirt = (await app.ProductAsync("Chemise", 1000, 2500, 10, "S")).Variants[0];
         await app.Get<CashService>().OpenAsync(0);
-        await Till.SellAsync(app, null, new SaleRequestLine(shirt.Id, 1, 0));
+        await app.SellAsync(null, new SaleRequestLine(shirt.Id, 1, 0));
         app.Clock.Advance(TimeSpan.FromDays(1));
-        await Till.SellAsync(app, null, new SaleRequestLine(shirt.Id, 2, 0));
+        await app.SellAsync(null, new SaleRequestLine(shirt.Id, 2, 0));
         var seller = await app.EmployeeAsync(Permission.Sales);
-        await Till.SellAsync(app, null, new SaleRequestLine(shirt.Id, 1, 0));
+        await app.SellAsync(null, new SaleRequestLine(shirt.Id, 1, 0));
 
         var mine = await reports.DashboardAsync();
         Assert.Equal((2500m, (decimal?)null, (decimal?)null, 1, true), (mine.TodayRevenue, mine.TodayProfit, mine.ChangeVsYesterdayPct, mine.TodaySales, mine.OwnSalesOnly));

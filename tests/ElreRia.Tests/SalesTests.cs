@@ -31,7 +31,7 @@ public class SalesTests
 
     private static async Task<decimal> QuantityAsync(TestApp app, int variantId)
     {
-        await using var db = await app.Get<IDbContextFactory<ElreRiaDbContext>>().CreateDbContextAsync();
+        await using var db = await app.DbAsync();
         return (await db.ProductVariants.FindAsync(variantId))!.Quantity;
     }
 
@@ -63,7 +63,7 @@ public class SalesTests
         Assert.Equal(3, await QuantityAsync(app, s.Id));
         Assert.Equal("V2026-000002", await sales.PeekNextNumberAsync());
 
-        await using var db = await app.Get<IDbContextFactory<ElreRiaDbContext>>().CreateDbContextAsync();
+        await using var db = await app.DbAsync();
         Assert.Equal(1, await db.Sales.CountAsync());
         var moves = await db.StockMovements.Where(x => x.Type == StockMovementType.Sale).OrderBy(x => x.Id).ToListAsync();
         Assert.Equal([(s.Id, -2m, sale.Id), (m.Id, -1m, sale.Id)], moves.Select(x => (x.VariantId, x.Quantity, x.SaleId ?? 0)));
@@ -158,7 +158,7 @@ public class SalesTests
         await sales.DeleteHeldAsync(Assert.Single(await sales.HeldAsync()).Id);
         Assert.Empty(await sales.HeldAsync());
         // The held tickets' lines went with them: only the paid sale's remain.
-        await using var db = await app.Get<IDbContextFactory<ElreRiaDbContext>>().CreateDbContextAsync();
+        await using var db = await app.DbAsync();
         Assert.Equal(2, await db.SaleLines.CountAsync());
     }
 

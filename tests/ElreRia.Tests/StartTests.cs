@@ -14,7 +14,7 @@ public class StartTests
         await using var app = await TestApp.StartAsync();
         var paths = app.Get<AppPaths>();
         Assert.True(File.Exists(paths.DatabasePath));
-        await using (var db = await app.Get<IDbContextFactory<ElreRiaDbContext>>().CreateDbContextAsync())
+        await using (var db = await app.DbAsync())
         {
             Assert.Equal(["Propriétaire", "Vendeur", "Gérant"], await db.Roles.OrderBy(r => r.Id).Select(r => r.Name).ToListAsync());
             Assert.Equal(3, await db.PaymentMethods.CountAsync());

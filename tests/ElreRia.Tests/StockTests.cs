@@ -67,8 +67,7 @@ public class StockTests
 
         await app.Get<PurchaseService>().CreateAsync(new PurchaseRequest(null, "F-1", app.Clock.Now.DateTime, null, [new(v, 5, 750)]));
         await app.Get<CashService>().OpenAsync(0);
-        var cash = (await app.Get<SaleService>().PaymentMethodsAsync()).First(x => x.Kind == PaymentKind.Cash);
-        await app.Get<SaleService>().CompleteAsync(new SaleRequest(Guid.NewGuid(), [new(v, 1, 0)], cash.Id, 2000));
+        await app.SellAsync(null, new SaleRequestLine(v, 1, 0));
         var history = await stock.HistoryAsync(variantId: v);
         Assert.Equal([StockMovementType.Sale, StockMovementType.Purchase], history.Take(2).Select(h => h.Type));
         foreach (var h in history.Take(2))

@@ -2,6 +2,7 @@ using ElreRia.Application;
 using ElreRia.Domain;
 using ElreRia.Infrastructure;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ElreRia.Tests;
@@ -31,6 +32,16 @@ public sealed class TestApp : IAsyncDisposable
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    public Task<ElreRiaDbContext> DbAsync() => Get<IDbContextFactory<ElreRiaDbContext>>().CreateDbContextAsync();
+
+    /// <summary>A cash sale at the open till, a generous amount handed over.</summary>
+    public async Task<Sale> SellAsync(int? customerId, params SaleRequestLine[] lines)
+    {
+        var sales = Get<SaleService>();
+        var cash = (await sales.PaymentMethodsAsync()).First(m => m.Kind == PaymentKind.Cash);
+        return await sales.CompleteAsync(new SaleRequest(Guid.NewGuid(), lines, cash.Id, 1_000_000, customerId));
+    }
 
     /// <summary>First run: the owner account, signed in.</summary>
     public async Task<User> OwnerAsync(string name = "patron", string password = "secret")
