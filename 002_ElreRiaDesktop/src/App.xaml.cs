@@ -89,7 +89,7 @@ public partial class App : System.Windows.Application
         try
         {
             await backups.CreateBackupAsync("auto", s.BackupFolder);
-            backups.Prune(s.BackupKeepCount);
+            backups.Prune(s.BackupKeepCount, s.BackupFolder);
             s.LastBackupAt = DateTime.Now;
             await settings.SaveInternalAsync(s);
         }

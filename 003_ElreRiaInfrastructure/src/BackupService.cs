@@ -37,12 +37,12 @@ public sealed class BackupService
         return file;
     }
 
-    /// <summary>Purge : garde les N plus récentes.</summary>
-    public void Prune(int keep)
+    /// <summary>Purge : garde les N plus récentes du dossier (celui des sauvegardes par défaut).</summary>
+    public void Prune(int keep, string? folder = null)
     {
         // Files are ordered by creation time, not by the timestamp in the name, so copied or moved
         // files may sort differently.
-        var files = new DirectoryInfo(_paths.BackupsDir).GetFiles("elreria_*.db")
+        var files = new DirectoryInfo(folder ?? _paths.BackupsDir).GetFiles("elreria_*.db")
             .OrderByDescending(f => f.CreationTimeUtc).ToList();
         // At least one copy is always kept, even when keep is zero or negative.
         foreach (var old in files.Skip(Math.Max(keep, 1)))

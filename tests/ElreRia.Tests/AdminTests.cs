@@ -52,7 +52,7 @@ public class AdminTests
         Assert.Equal(5m, (await StockAsync(app, s.Id)).Quantity);
         Assert.Empty(await purchases.ListAsync(day, day.AddDays(1)));
 
-        await app.EmployeeAsync(Permission.Purchases);
+        await app.EmployeeAsync(Permission.Stock);
         var again = await purchases.CreateAsync(new PurchaseRequest(null, null, day, null, [new(s.Id, 1, 1000)]));
         await Assert.ThrowsAsync<PermissionDeniedException>(() => admin.DeletePurchaseAsync(again.Id));
     }
@@ -200,6 +200,13 @@ public class AdminTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => app.Get<BackupService>().RestoreAsync(other));
         await using (var db = await app.DbAsync())
             Assert.Equal(1, await db.Products.CountAsync());
+
+        // A chosen folder is pruned there; the internal copies stay.
+        var usbDir = Path.GetDirectoryName(usb)!;
+        var latest = await backups.CreateBackupAsync("auto", usbDir);
+        backups.Prune(1, usbDir);
+        Assert.Equal([latest], Directory.GetFiles(usbDir, "elreria_*.db"));
+        Assert.Equal(3, backups.List().Count);
     }
 
     [Fact]

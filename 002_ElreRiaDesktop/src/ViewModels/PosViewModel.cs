@@ -350,7 +350,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
             var lines = await _sales.GetAsync(sale.Id);
             // The sale is marked printed only when the printer reports success; a failed print
             // still leaves the sale recorded.
-            if (lines is not null && await _printer.PrintReceiptAsync(Receipt.From(lines, settings)))
+            if (lines is not null && await _printer.PrintReceiptAsync(Receipt.From(lines, settings), automatic: true))
                 await _sales.MarkPrintedAsync(sale.Id);
         }
         FocusScanRequested?.Invoke();
@@ -361,7 +361,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     {
         if (Cart.IsEmpty) return;
         var label = Dialogs.Prompt("Mettre en attente", "Le ticket sera conservé et pourra être repris plus tard.",
-            "Nom ou repère (facultatif)", "");
+            "Nom ou repère (facultatif)", "", required: false);
         if (label is null) { FocusScanRequested?.Invoke(); return; }
         if (await RunAsync(() => _sales.HoldAsync(Cart, label), "Ticket mis en attente."))
         {

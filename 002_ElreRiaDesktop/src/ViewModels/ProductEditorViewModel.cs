@@ -89,8 +89,8 @@ public sealed partial class ProductEditorViewModel : DialogViewModelBase
             if (b.IsActive || b.Id == product?.BrandId) Brands.Add(b);
         foreach (var c in await _catalog.ListCollectionsAsync(true))
             if (c.IsActive || c.Id == product?.CollectionId) Collections.Add(c);
-        foreach (var s in await _catalog.ListSuppliersAsync(false))
-            Suppliers.Add(s);
+        foreach (var s in await _catalog.ListSuppliersAsync(true))
+            if (s.IsActive || s.Id == product?.SupplierId) Suppliers.Add(s);
         foreach (var g in await _catalog.ListSizeGridsAsync(true))
             if (g.IsActive || g.Id == product?.SizeGridId) Grids.Add(g);
 
@@ -115,9 +115,11 @@ public sealed partial class ProductEditorViewModel : DialogViewModelBase
             SalePriceText = product.SalePrice.ToString("0.##");
             MinStockText = product.MinStock.ToString("0.###");
             Category = Categories.FirstOrDefault(c => c.Id == product.CategoryId);
-            // SubCategories was just filled by OnCategoryChanged on the previous line, so this
-            // lookup depends on Category being set first.
-            SubCategory = SubCategories.FirstOrDefault(c => c.Id == product.SubCategoryId);
+            // SubCategories was just filled by OnCategoryChanged on the previous line with the
+            // active ones; an inactive current sub-category is added back so the edit keeps it.
+            var sub = _allCategories.FirstOrDefault(c => c.Id == product.SubCategoryId && c.ParentId == product.CategoryId);
+            if (sub is { IsActive: false }) SubCategories.Add(sub);
+            SubCategory = sub;
             Brand = Brands.FirstOrDefault(b => b.Id == product.BrandId);
             Collection = Collections.FirstOrDefault(c => c.Id == product.CollectionId);
             Gender = GenderOption.All.First(g => g.Value == product.Gender);

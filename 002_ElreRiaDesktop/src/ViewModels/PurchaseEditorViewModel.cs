@@ -55,7 +55,8 @@ public sealed partial class PurchaseEditorViewModel(
     {
         await LoadAsync();
         _editing = purchase;
-        // Stays null if the supplier is not in the list just loaded.
+        // An inactive supplier is added back so the edit keeps it.
+        if (purchase.Supplier is { IsActive: false } old) Suppliers.Add(old);
         Supplier = Suppliers.FirstOrDefault(s => s.Id == purchase.SupplierId);
         InvoiceNumber = purchase.InvoiceNumber ?? "";
         Date = purchase.Date;
