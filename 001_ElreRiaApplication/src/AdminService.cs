@@ -125,6 +125,7 @@ public sealed class AdminService : ServiceBase
         // their own document.
         if (m.SaleId is not null || m.ReturnId is not null) throw new BusinessException("Ce mouvement vient d'une vente ou d'un retour : utilisez l'annulation ou le retour depuis l'historique.");
         if (m.PurchaseId is not null) throw new BusinessException("Ce mouvement vient d'un achat : modifiez ou supprimez l'achat.");
+        if (await db.StockMovements.AnyAsync(x => x.VariantId == m.VariantId && x.Reason == $"Annulation du mouvement #{m.Id}")) throw new BusinessException("Ce mouvement a déjà été annulé.");
         var v = await db.ProductVariants.Include(x => x.Product).Include(x => x.Size).Include(x => x.Color).FirstAsync(x => x.Id == m.VariantId);
         // The reversal applies the opposite quantity, keeping the original movement and adding a
         // new adjustment.

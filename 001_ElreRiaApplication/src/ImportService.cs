@@ -247,10 +247,11 @@ public sealed class ImportService : ServiceBase
             .Replace("DA", "", StringComparison.OrdinalIgnoreCase)
             .Replace("DZD", "", StringComparison.OrdinalIgnoreCase);
         // A lone comma is read as the decimal mark ("12,5" gives 12.5). When both marks appear,
-        // commas are taken as thousand separators ("1,250.50" gives 1250.50). So "1.250,50" fails
-        // to parse and is reported as an invalid value.
+        // the last one is the decimal mark and the other separates thousands ("1,250.50" and
+        // "1.250,50" both give 1250.50).
         if (t.Contains(',') && !t.Contains('.')) t = t.Replace(',', '.');
-        else if (t.Contains(',') && t.Contains('.')) t = t.Replace(",", "");
+        else if (t.Contains(',') && t.Contains('.'))
+            t = t.LastIndexOf(',') > t.LastIndexOf('.') ? t.Replace(".", "").Replace(',', '.') : t.Replace(",", "");
         return decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
     }
 
@@ -296,9 +297,10 @@ public sealed class ImportService : ServiceBase
 
     public static List<List<string>> ReadCsv(string path)
     {
-        // Empty lines are dropped before splitting. A quoted field spanning several lines is
-        // therefore not supported; each physical line is parsed on its own.
-        var lines = File.ReadAllLines(path, Encoding.UTF8).Where(l => l.Length > 0).ToList();
+        // Only empty lines before the header are dropped; later ones stay as blank rows, which the
+        // preview skips, so row numbers keep matching the file. A quoted field spanning several
+        // lines is not supported; each physical line is parsed on its own.
+        var lines = File.ReadAllLines(path, Encoding.UTF8).SkipWhile(l => l.Length == 0).ToList();
         if (lines.Count == 0) return [];
         // Semicolon wins ties with comma, so a header with neither becomes semicolon-separated. It
         // switches to tab only if the header has tabs and no chosen separator.

@@ -332,11 +332,12 @@ public sealed class SaleService : ServiceBase
             if (rl.Quantity > saleLine.Quantity - saleLine.ReturnedQuantity)
                 throw new BusinessException($"Quantité retournée supérieure à la quantité restante pour « {saleLine.DisplayName} ».");
             var remaining = saleLine.Quantity - saleLine.ReturnedQuantity;
-            // arrondi au centime : le dernier retour de la ligne prend le reliquat, pas d'écart perdu
+            // arrondi au centime sur le cumul rendu : les retours successifs d'une ligne totalisent
+            // exactement la ligne, le dernier prend le reliquat
             var lineRemaining = Money.Round(saleLine.LineTotal * saleLine.ReturnedQuantity / saleLine.Quantity);
             var amount = rl.Quantity == remaining
                 ? saleLine.LineTotal - lineRemaining
-                : Money.Round(saleLine.LineTotal * rl.Quantity / saleLine.Quantity);
+                : Money.Round(saleLine.LineTotal * (saleLine.ReturnedQuantity + rl.Quantity) / saleLine.Quantity) - lineRemaining;
             saleLine.ReturnedQuantity += rl.Quantity;
             ret.Lines.Add(new SaleReturnLine { SaleLineId = saleLine.Id, VariantId = saleLine.VariantId, Quantity = rl.Quantity, Amount = amount, Restock = rl.Restock });
             ret.RefundAmount += amount;

@@ -139,7 +139,7 @@ public class CatalogTests
         [
             ["Nom", "Taille", "Couleur", "Code-barres", "Catégorie", "Marque", "Prix achat", "Prix vente", "Quantité"],
             ["T-shirt col V", "M", "Rouge", "", "Hauts", "Basic", "500", "1 200,50", "4"],
-            ["T-shirt col V", "L", "Rouge", "", "Hauts", "Basic", "500", "1300", "2"],
+            ["T-shirt col V", "L", "Rouge", "", "Hauts", "Basic", "500", "1.300,00", "2"],
             ["Short", "M", "", "", "", "", "abc", "900", "1"],
             ["Polo", "S", "", known, "", "", "400", "900", "1"],
             ["Bermuda", "ZZZ", "", "", "", "", "400", "900", "1"],

@@ -207,26 +207,29 @@ public class SalesTests
         var first = await sales.CompleteAsync((await CartAsync(app, (m, 1))).ToRequest(cash, 2500));
         app.Clock.Advance(TimeSpan.FromDays(1));
         var cart = await CartAsync(app, (s, 3));
-        cart.SetDiscount(cart.Lines[0], 1500);
-        var sale = await sales.CompleteAsync(cart.ToRequest(cash, 6000));
+        cart.SetDiscount(cart.Lines[0], 1499.99m);
+        var sale = await sales.CompleteAsync(cart.ToRequest(cash, 6000.01m));
 
         Assert.Equal([first.Id], (await sales.SearchAsync(day1, day1.AddDays(1))).Select(x => x.Id));
         Assert.Equal([sale.Id], (await sales.SearchAsync(day1, day1.AddDays(2), "000002")).Select(x => x.Id));
         var detail = (await sales.GetAsync(sale.Id))!;
         var line = Assert.Single(detail.Lines);
-        Assert.Equal((6000m, "patron"), (detail.Total, detail.User?.Username));
+        Assert.Equal((6000.01m, "patron"), (detail.Total, detail.User?.Username));
 
-        // One piece of three comes back: a third of the discounted line, back in stock.
+        // Pieces come back one at a time: each refund is a rounded third of the discounted line,
+        // and the three refunds add up to the line total.
         var ret = await sales.ReturnAsync(new ReturnRequest(sale.Id, [new(line.Id, 1, true)], ReturnType.Refund, "Trop petit"));
         Assert.Equal(2000, ret.RefundAmount);
         Assert.Equal(3, await QuantityAsync(app, s.Id));
+        ret = await sales.ReturnAsync(new ReturnRequest(sale.Id, [new(line.Id, 1, true)], ReturnType.Refund, "Trop petit"));
+        Assert.Equal(2000.01m, ret.RefundAmount);
         await Assert.ThrowsAsync<BusinessException>(() =>
             sales.ReturnAsync(new ReturnRequest(sale.Id, [new(line.Id, 3, true)], ReturnType.Refund, "Trop")));
 
         var cancel = await sales.CancelAsync(sale.Id, "Erreur de caisse");
-        Assert.Equal((4000m, 2m), (cancel.RefundAmount, cancel.Lines.Sum(l => l.Quantity)));
+        Assert.Equal((2000m, 1m), (cancel.RefundAmount, cancel.Lines.Sum(l => l.Quantity)));
         Assert.Equal(5, await QuantityAsync(app, s.Id));
-        Assert.Equal(2, (await sales.ReturnsForSaleAsync(sale.Id)).Count);
+        Assert.Equal(3, (await sales.ReturnsForSaleAsync(sale.Id)).Count);
         Assert.Equal(SaleStatus.Cancelled, (await sales.GetAsync(sale.Id))!.Status);
         await Assert.ThrowsAsync<BusinessException>(() => sales.CancelAsync(sale.Id, "encore"));
         await Assert.ThrowsAsync<BusinessException>(() => sales.CancelAsync(first.Id, " "));

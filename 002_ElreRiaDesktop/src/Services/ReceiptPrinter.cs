@@ -111,7 +111,7 @@ public sealed class ReceiptPrinter
                 img.EndInit();
                 panel.Children.Add(new Image { Source = img, MaxHeight = 70, MaxWidth = panel.Width * 0.6, Margin = new Thickness(0, 0, 0, 6) });
             }
-            catch (Exception ex) when (ex is IOException or NotSupportedException)
+            catch (Exception ex) when (ex is IOException or NotSupportedException or FormatException or UnauthorizedAccessException)
             {
                 _logger.LogWarning(ex, "Logo illisible");
             }
@@ -193,6 +193,9 @@ public sealed class ReceiptPrinter
             {
                 queue = LocalPrintServer.GetDefaultPrintQueue();
             }
+
+            // The queue holds a native handle, released once the print is sent.
+            using var ownedQueue = queue;
 
             // An automatic print must never land in a file/XPS "printer", where the
             // ticket would silently vanish.

@@ -41,7 +41,7 @@ public sealed partial class CustomersViewModel(CatalogService catalog, AdminServ
     }
 
     /// <summary>
-    /// Fire-and-forget on every keystroke; SearchAsync catches BusinessException so a failed search
+    /// Fire-and-forget on every keystroke; SearchAsync catches every failure so a failed search
     /// shows a toast.
     /// </summary>
     partial void OnSearchTextChanged(string value) => _ = SearchAsync();
@@ -50,6 +50,7 @@ public sealed partial class CustomersViewModel(CatalogService catalog, AdminServ
     {
         try { await LoadAsync(); }
         catch (BusinessException ex) { Toasts.Error(ex.Message); }
+        catch (Exception ex) { Toasts.Error("Recherche impossible : " + ex.Message); }
     }
 
     partial void OnSelectedChanged(Customer? value) => _ = LoadHistoryAsync(value);
@@ -65,12 +66,15 @@ public sealed partial class CustomersViewModel(CatalogService catalog, AdminServ
             // The selection moved during the await; showing these sales would attach another
             // customer's history.
             if (Selected != c) return;
+            // Cleared again here: an earlier load of the same customer may have filled it meanwhile.
+            History.Clear();
             foreach (var s in sales) History.Add(s);
             // Only completed sales count: a cancelled sale of 50 beside a completed one of 30
             // gives a total of 30.
             HistoryTotal = sales.Where(s => s.Status == SaleStatus.Completed).Sum(s => s.Total);
         }
         catch (BusinessException ex) { Toasts.Error(ex.Message); }
+        catch (Exception ex) { Toasts.Error("Chargement de l'historique impossible : " + ex.Message); }
     }
 
     [RelayCommand]

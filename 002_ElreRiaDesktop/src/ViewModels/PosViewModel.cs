@@ -123,8 +123,8 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
         if (code.Length == 0) return;
         // The debouncer is fed the elapsed time converted from Stopwatch ticks to TimeSpan ticks
         // (100 ns units), so the duplicate window in milliseconds does not depend on the machine's
-        // timer frequency.
-        if (!_debouncer.Accept(code, Stopwatch.GetTimestamp() * TimeSpan.TicksPerSecond / Stopwatch.Frequency))
+        // timer frequency; GetElapsedTime converts without the overflow of a long multiplication.
+        if (!_debouncer.Accept(code, Stopwatch.GetElapsedTime(0).Ticks))
             return;                                  // swallow the 2nd of a same-barcode pair
 
         // Scans are serialized: a second scan waits here until the previous lookup, create-item
@@ -228,6 +228,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
                 SearchResults.Add(variant);
         }
         catch (BusinessException ex) { Toasts.Error(ex.Message); }
+        catch (Exception ex) { Toasts.Error("Recherche impossible : " + ex.Message); }
     }
 
     [RelayCommand]

@@ -43,10 +43,11 @@ public sealed partial class ProductsViewModel(
     {
         // Setting SelectedCategory and SearchText below fires the change handlers; while this flag
         // is set they skip reloading, so one reload runs at the end.
+        // Categories are read first, so a failed read cannot leave the flag set.
+        var cats = await _catalog.ListCategoriesAsync(includeInactive: true);
         _loading = true;
         CategoryOptions.Clear();
         CategoryOptions.Add(new CategoryOption(null, "Toutes les catégories"));
-        var cats = await _catalog.ListCategoriesAsync(includeInactive: true);
         // Each root category followed by its sub-categories.
         foreach (var root in cats.Where(c => c.ParentId is null))
         {

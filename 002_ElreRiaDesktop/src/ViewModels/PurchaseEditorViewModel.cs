@@ -125,8 +125,8 @@ public sealed partial class PurchaseEditorViewModel(
     });
 
     /// <summary>
-    /// Fire-and-forget: each keystroke starts a search; BusinessException is reported inside
-    /// SearchAsync, any other exception is left unobserved.
+    /// Fire-and-forget: each keystroke starts a search; every failure is reported inside
+    /// SearchAsync, as none can reach a caller.
     /// </summary>
     partial void OnSearchTextChanged(string value) => _ = SearchAsync(value);
 
@@ -145,6 +145,7 @@ public sealed partial class PurchaseEditorViewModel(
         {
             Toasts.Error(ex.Message);
         }
+        catch (Exception ex) { Toasts.Error("Recherche impossible : " + ex.Message); }
     }
 
     [RelayCommand]

@@ -129,7 +129,7 @@ public sealed partial class PurchasesViewModel(PurchaseService purchases, Catalo
             ]);
             Toasts.Success("PDF enregistré.");
         }
-        catch (System.IO.IOException ex) { Toasts.Error("Export impossible : " + ex.Message); }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException) { Toasts.Error("Export impossible : " + ex.Message); }
     }
 
     /// <summary>

@@ -50,9 +50,11 @@ namespace ElreRia.Desktop.ViewModels
                 if (q == Remaining)
                     return Line.LineTotal - Money.Round(Line.LineTotal * Line.ReturnedQuantity / Line.Quantity);
 
-                // The share is rounded on its own; for example, 1 of 3 units on a total of 100
-                // refunds Money.Round(33.33…).
-                return Money.Round(Line.LineTotal * q / Line.Quantity);
+                // As in SaleService.ReturnAsync, the amount returned so far is rounded as a whole and
+                // what was already refunded comes off, so returns made one unit at a time add up to
+                // the line total: 1 of 3 units on 100 refunds 33.33, then 33.34, then 33.33.
+                return Money.Round(Line.LineTotal * (Line.ReturnedQuantity + q) / Line.Quantity)
+                    - Money.Round(Line.LineTotal * Line.ReturnedQuantity / Line.Quantity);
             }
         }
 

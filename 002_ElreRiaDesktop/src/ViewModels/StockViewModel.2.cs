@@ -203,7 +203,7 @@ public sealed partial class StockViewModel(StockLookupService lookup, StockServi
                 [new ExportService.Section("Stock", headers, rows)]);
             Toasts.Success("Export Excel enregistré.");
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Toasts.Error($"Export impossible : {ex.Message}");
         }

@@ -46,7 +46,7 @@ public sealed partial class PaymentViewModel : DialogViewModelBase
     /// The method decides whether the typed amount counts, so Change and Received are raised again
     /// when it changes.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsCash), nameof(Change), nameof(Received))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsCash), nameof(Change), nameof(Received), nameof(IsInsufficient))]
     private PaymentMethod? _selectedMethod;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Change), nameof(Received), nameof(IsInsufficient))]

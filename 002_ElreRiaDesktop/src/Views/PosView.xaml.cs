@@ -14,7 +14,12 @@ public partial class PosView : UserControl
         // The scan box takes focus once the view is loaded. The ViewModel
         // asks for it again through FocusScanRequested. If focus is lost,
         // it is taken back when that is safe.
-        Loaded += (_, _) => FocusScan();
+        // Loading again takes back the subscription that Unloaded dropped.
+        Loaded += (_, _) =>
+        {
+            if (DataContext is PosViewModel vm) { vm.FocusScanRequested -= FocusScan; vm.FocusScanRequested += FocusScan; }
+            FocusScan();
+        };
         // Moves the focus subscription to each new view model so an old one can no longer pull
         // focus here.
         DataContextChanged += (_, e) =>
