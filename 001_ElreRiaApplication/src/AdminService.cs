@@ -53,7 +53,7 @@ public sealed class AdminService : ServiceBase
         // The old lines are undone first as adjustments tagged with the purchase, then re-applied
         // as purchase movements, so the net stock change equals new minus old per variant.
         // Example: old 10, new 7 gives -10 then +7, net -3.
-        foreach (var line in purchase.Lines) db.ApplyStock(variants[line.VariantId], -line.Quantity, StockMovementType.Adjustment, owner.Id, Now, "Modification achat " + purchase.Number + " (ancienne ligne)", line.UnitCost, purchaseId: purchase.Id);
+        foreach (var line in purchase.Lines) db.ApplyStock(variants[line.VariantId], -line.Quantity, StockMovementType.Correction, owner.Id, Now, "Modification achat " + purchase.Number + " (ancienne ligne)", line.UnitCost, purchaseId: purchase.Id);
         db.PurchaseLines.RemoveRange(purchase.Lines);
         purchase.Lines = [.. req.Lines.Select(l => new PurchaseLine { VariantId = l.VariantId, ProductName = variants[l.VariantId].FullName, Quantity = l.Quantity, UnitCost = l.UnitCost, LineTotal = Money.Round(l.Quantity * l.UnitCost) })];
         foreach (var line in purchase.Lines)
@@ -77,7 +77,7 @@ public sealed class AdminService : ServiceBase
         var variants = await PurchaseService.LoadVariantsAsync(db, purchase.Lines.Select(l => l.VariantId));
         // These reversal movements carry no purchase id, unlike the ones written when a purchase
         // is edited, because the purchase row is removed here.
-        foreach (var line in purchase.Lines) db.ApplyStock(variants[line.VariantId], -line.Quantity, StockMovementType.Adjustment, owner.Id, Now, "Suppression achat " + purchase.Number, line.UnitCost);
+        foreach (var line in purchase.Lines) db.ApplyStock(variants[line.VariantId], -line.Quantity, StockMovementType.Correction, owner.Id, Now, "Suppression achat " + purchase.Number, line.UnitCost);
         db.Purchases.Remove(purchase); DbExtensions.Audit(db, owner.Id, "Suppression achat", $"{purchase.Number} — {purchase.Total:N2} DA", Now); await db.SaveChangesAsync(); await tx.CommitAsync();
     }
     public async Task DeleteProductAsync(int productId)
@@ -129,7 +129,7 @@ public sealed class AdminService : ServiceBase
         var v = await db.ProductVariants.Include(x => x.Product).Include(x => x.Size).Include(x => x.Color).FirstAsync(x => x.Id == m.VariantId);
         // The reversal applies the opposite quantity, keeping the original movement and adding a
         // new adjustment.
-        db.ApplyStock(v, -m.Quantity, StockMovementType.Adjustment, owner.Id, Now, $"Annulation du mouvement #{m.Id}", m.UnitCost);
+        db.ApplyStock(v, -m.Quantity, StockMovementType.Correction, owner.Id, Now, $"Annulation du mouvement #{m.Id}", m.UnitCost);
         DbExtensions.Audit(db, owner.Id, "Annulation mouvement de stock", $"#{m.Id} {v.FullName} {-m.Quantity:+0.###;-0.###}", Now); await db.SaveChangesAsync(); await tx.CommitAsync();
     }
 }

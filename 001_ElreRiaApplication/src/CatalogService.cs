@@ -339,7 +339,7 @@ public sealed class CatalogService : ServiceBase
         // Zero quantities create no stock movement. Validate has already rejected negative and
         // fractional quantities.
         foreach (var (v, qty) in created.Where(x => x.qty > 0))
-            db.ApplyStock(v, qty, StockMovementType.ReceiptAdjustment, user.Id, Now, reason: "Stock initial");
+            db.ApplyStock(v, qty, StockMovementType.OpeningStock, user.Id, Now, reason: "Stock initial");
         db.Audit(user.Id, "Création article",
             $"{p.Name} — {created.Count} variante(s), achat {input.PurchasePrice} / vente {input.SalePrice}", Now);
         await db.SaveChangesAsync();
@@ -410,7 +410,7 @@ public sealed class CatalogService : ServiceBase
         // Opening stock is applied only to newly added variants. The InitialQuantity of existing
         // variants is ignored on update.
         foreach (var (v, qty) in added.Where(x => x.qty > 0))
-            db.ApplyStock(v, qty, StockMovementType.ReceiptAdjustment, user.Id, Now, reason: "Stock initial");
+            db.ApplyStock(v, qty, StockMovementType.OpeningStock, user.Id, Now, reason: "Stock initial");
         db.Audit(user.Id, "Modification article", p.Name, Now);
         await db.SaveChangesAsync();
         await tx.CommitAsync();

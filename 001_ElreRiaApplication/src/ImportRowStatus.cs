@@ -6,9 +6,6 @@ namespace ElreRia.Application;
 public enum ImportRowStatus
 {
     Ok,
-    Ready = Ok,
     Error,
-    Invalid = Error,
-    Duplicate,
-    DuplicateCode = Duplicate,
+    Duplicate
 }

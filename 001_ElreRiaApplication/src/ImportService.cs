@@ -228,7 +228,7 @@ public sealed class ImportService : ServiceBase
             await db.SaveChangesAsync();
 
             foreach (var (variant, qty) in added.Where(x => x.Qty > 0))
-                db.ApplyStock(variant, qty, StockMovementType.Initial, user.Id, Now, "Importation");
+                db.ApplyStock(variant, qty, StockMovementType.OpeningStock, user.Id, Now, "Importation");
         }
 
         db.Audit(user.Id, "Importation articles", $"{groups.Count} articles, {ok.Count} variantes", Now);

@@ -39,7 +39,7 @@ public sealed class PurchaseService : ServiceBase
 
     public async Task<Purchase> CreateAsync(PurchaseRequest req)
     {
-        var user = Session.Require(Permission.Purchases);
+        var user = Session.Require(Permission.Stock);
         ValidateLines(req);
 
         await using var db = await DbAsync();
@@ -90,7 +90,7 @@ public sealed class PurchaseService : ServiceBase
     /// <summary>Achats d'un intervalle, plus récents d'abord.</summary>
     public async Task<List<Purchase>> ListAsync(DateTime from, DateTime to, int? supplierId = null)
     {
-        Session.Require(Permission.Purchases);
+        Session.Require(Permission.Stock);
         await using var db = await DbAsync();
         var q = db.Purchases.AsNoTracking().Include(p => p.Supplier).Include(p => p.User).Include(p => p.Lines)
             .Where(p => p.Date >= from && p.Date < to);

@@ -363,7 +363,7 @@ public sealed class SaleService : ServiceBase
             // Restocking uses the unit cost recorded at the time of sale, not the variant's
             // current cost.
             var cost = sale.Lines.First(x => x.Id == rl.SaleLineId).UnitCost;
-            db.ApplyStock(variants[rl.VariantId], rl.Quantity, cancel ? StockMovementType.CancellationIn : StockMovementType.Return,
+            db.ApplyStock(variants[rl.VariantId], rl.Quantity, cancel ? StockMovementType.SaleVoid : StockMovementType.SaleReturn,
                 user.Id, Now, $"{ret.Number} ({sale.Number})", cost, sale.Id, null, ret.Id);
         }
         db.Audit(user.Id, cancel ? "Annulation vente" : "Retour", $"{sale.Number} — {ret.RefundAmount:N2} DA — {req.Reason}", Now);

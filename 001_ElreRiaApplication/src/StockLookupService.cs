@@ -27,14 +27,14 @@ public sealed class StockLookupService : ServiceBase
 
     public async Task<List<ProductVariant>> SearchForPurchaseAsync(string text, int take = 12)
     {
-        Session.Require(Permission.ReceivePurchases);
+        Session.Require(Permission.Stock);
         await using var db = await DbAsync();
         return await CatalogService.VariantSearch(db, text, take);
     }
 
     public async Task<List<ProductVariant>> VariantsAsync(IEnumerable<int> ids)
     {
-        Session.Require(Permission.ReceivePurchases);
+        Session.Require(Permission.Stock);
         // Duplicates are removed before the IN filter. Unknown ids are simply missing from the
         // result.
         var list = ids.Distinct().ToList();
@@ -47,7 +47,7 @@ public sealed class StockLookupService : ServiceBase
     /// <summary>Retrouve une déclinaison à partir d'un code-barres ou d'une référence.</summary>
     public async Task<ProductVariant?> FindForPurchaseAsync(string code)
     {
-        Session.Require(Permission.ReceivePurchases);
+        Session.Require(Permission.Stock);
         // A blank or whitespace-only code returns null without querying.
         code = code.Trim();
         if (code.Length == 0) return null;
@@ -62,7 +62,7 @@ public sealed class StockLookupService : ServiceBase
 
     public async Task<List<Purchase>> SupplierPurchasesAsync(int supplierId)
     {
-        Session.Require(Permission.Purchases);
+        Session.Require(Permission.Stock);
         await using var db = await DbAsync();
         // Newest purchases come first by id. An unknown supplier gives an empty list.
         return await db.Purchases.AsNoTracking().Include(p => p.Lines)

@@ -6,10 +6,7 @@ namespace ElreRia.Application;
 public enum StockOperation
 {
     Entry,
-    In = Entry,
     Exit,
-    Out = Exit,
     Correction,
-    Adjust = Correction,
     Inventory
 }

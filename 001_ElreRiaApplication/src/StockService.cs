@@ -28,10 +28,10 @@ public sealed class StockService(IDbContextFactory<ElreRiaDbContext> f, UserSess
         // still records a zero movement.
         var (delta, type) = op switch
         {
-            StockOperation.Entry when quantity > 0 => (quantity, StockMovementType.Restock),
+            StockOperation.Entry when quantity > 0 => (quantity, StockMovementType.AdjustmentIn),
             StockOperation.Exit when quantity > 0 => (-quantity, StockMovementType.AdjustmentOut),
-            StockOperation.Correction when quantity != 0 => (quantity, StockMovementType.Adjustment),
-            StockOperation.Inventory when quantity >= 0 => (quantity - variant.Quantity, StockMovementType.InventoryCount),
+            StockOperation.Correction when quantity != 0 => (quantity, StockMovementType.Correction),
+            StockOperation.Inventory when quantity >= 0 => (quantity - variant.Quantity, StockMovementType.Inventory),
             _ => throw new BusinessException("Quantité invalide.")
         };
         var movement = db.ApplyStock(variant, delta, type, user.Id, Now, reason?.Trim());
@@ -44,7 +44,7 @@ public sealed class StockService(IDbContextFactory<ElreRiaDbContext> f, UserSess
     /// <summary>Mouvements de stock (historique complet).</summary>
     public async Task<List<StockMovement>> HistoryAsync(int? variantId = null, DateTime? from = null, DateTime? to = null, int take = 1000, int? productId = null)
     {
-        Session.Require(Permission.Reports);
+        Session.Require(Permission.ViewReports);
         await using var db = await DbAsync();
         var q = db.StockMovements.AsNoTracking().Include(m => m.Variant).ThenInclude(v => v.Product).Include(m => m.Variant).ThenInclude(v => v.Size)
             .Include(m => m.Variant).ThenInclude(v => v.Color).Include(m => m.User).AsQueryable();

@@ -12,7 +12,7 @@ namespace ElreRia.Desktop.ViewModels;
 /// Caisse (FR008) : ouverture avec fonds initial, dépenses, clôture avec comptage
 /// (écart), historique des clôtures et ré-édition (impression) + export PDF des rapports.
 /// </summary>
-[RequiresPermission(Permission.CashSession)]
+[RequiresPermission(Permission.CashManage)]
 public sealed partial class CashRegisterViewModel : ViewModelBase, INavigable
 {
     private readonly CashService _cash;

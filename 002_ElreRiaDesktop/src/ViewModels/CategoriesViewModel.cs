@@ -13,9 +13,9 @@ namespace ElreRia.Desktop.ViewModels;
 /// <summary>
 /// Administration des catégories, organisées en arbre à deux niveaux : les rayons
 /// principaux (catégories racines) et leurs sous-catégories. Permission
-/// <see cref="Permission.ProductsManage"/> (le vendeur ne gère pas le catalogue).
+/// <see cref="Permission.ManageCatalog"/> (le vendeur ne gère pas le catalogue).
 /// </summary>
-[RequiresPermission(Permission.ProductsManage)]
+[RequiresPermission(Permission.ManageCatalog)]
 public sealed partial class CategoriesViewModel : ViewModelBase, INavigable
 {
     private readonly ShellViewModel _shell;

@@ -8,7 +8,7 @@ using ElreRia.Desktop.Services;
 
 namespace ElreRia.Desktop.ViewModels;
 
-[RequiresPermission(Permission.Customers)]
+[RequiresPermission(Permission.ViewCustomers)]
 public sealed partial class CustomersViewModel(CatalogService catalog, AdminService admin,
     UserSession session) : ViewModelBase, INavigable
 {

@@ -11,7 +11,7 @@ namespace ElreRia.Desktop.ViewModels;
 /// Filtro de empleado (Id null para "todos").
 public sealed record EmployeeFilter(int? Id, string Name);
 
-[RequiresPermission(Permission.ViewOwnSales)]
+[RequiresPermission(Permission.SalesHistory)]
 public sealed partial class HistoryViewModel(
     SaleService sales, AuthService auth, UserSession session) : ViewModelBase, INavigable
 {

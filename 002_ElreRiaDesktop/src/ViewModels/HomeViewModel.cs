@@ -39,9 +39,9 @@ public sealed partial class HomeViewModel : ViewModelBase, INavigable
 
     [ObservableProperty] private string _greeting = "";
 
-    public bool CanSell => _session.Has(Permission.Sell);
-    public bool CanSeeProducts => _session.Has(Permission.ViewProducts);
-    public bool CanSeeStock => _session.Has(Permission.ViewStock);
+    public bool CanSell => _session.Has(Permission.Sales);
+    public bool CanSeeProducts => _session.Has(Permission.ViewCatalog);
+    public bool CanSeeStock => _session.Has(Permission.Stock);
     public bool CanSeeReports => _session.Has(Permission.ViewReports);
     /// <summary>
     /// Depends on OwnSalesOnly, so a change to it must be followed by a notification for this name,

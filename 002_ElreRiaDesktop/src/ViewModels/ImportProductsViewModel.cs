@@ -96,9 +96,9 @@ public sealed partial class ImportProductsViewModel(ImportService import) : Dial
     {
         // Only rows with status Ready are importable; this count drives CanImport and the button
         // label, so it must be recomputed after every change to Rows.
-        ReadyCount = Rows.Count(r => r.Status == ImportRowStatus.Ready);
-        ErrorCount = Rows.Count(r => r.Status == ImportRowStatus.Invalid);
-        DuplicateCount = Rows.Count(r => r.Status == ImportRowStatus.DuplicateCode);
+        ReadyCount = Rows.Count(r => r.Status == ImportRowStatus.Ok);
+        ErrorCount = Rows.Count(r => r.Status == ImportRowStatus.Error);
+        DuplicateCount = Rows.Count(r => r.Status == ImportRowStatus.Duplicate);
         // HasRows and ImportLabel are computed properties, so they raise no change notification of
         // their own; without these calls the view keeps showing stale values.
         OnPropertyChanged(nameof(HasRows));

@@ -10,7 +10,7 @@ using ElreRia.Domain;
 namespace ElreRia.Desktop.ViewModels;
 
 /// <summary>The point-of-sale screen: scanning, carts, payment, held sales.</summary>
-[RequiresPermission(Permission.PosSell)]
+[RequiresPermission(Permission.Sales)]
 public sealed partial class PosViewModel : ViewModelBase, INavigable
 {
     private readonly CatalogService _catalog;
@@ -61,7 +61,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
 
     public string CashierName => _session.Current?.DisplayName ?? "";
     public bool HasOpenTicket => !Cart.IsEmpty;
-    public bool CanDiscount => _session.Has(Permission.PosDiscount);
+    public bool CanDiscount => _session.Has(Permission.ApplyDiscount);
     public bool CanManageCash => _session.Has(Permission.CashManage);
 
     public async Task OnNavigatedToAsync(object? parameter)
@@ -94,7 +94,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
         _byBarcode.Clear();
         // Without catalog read permission the cache stays empty, and every scan falls back to a
         // lookup by barcode.
-        if (!_session.Has(Permission.CatalogRead)) return;
+        if (!_session.Has(Permission.ViewCatalog)) return;
         foreach (var product in await _catalog.SearchProductsAsync(take: int.MaxValue))
             foreach (var variant in product.Variants.Where(v => v.IsActive))
             {
@@ -193,7 +193,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     private async Task UnknownCodeAsync(string code, decimal qty)
     {
         ScanError($"Code inconnu : {code}");
-        if (!_session.Has(Permission.CatalogWrite)) return;
+        if (!_session.Has(Permission.ManageCatalog)) return;
         if (!Dialogs.Confirm("Article inconnu",
                 $"Le code-barres {code} n'existe pas.\nVoulez-vous créer cet article maintenant ?", "Créer l'article")) return;
 
@@ -275,7 +275,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     private void EditDiscount(CartLine line)
     {
         var me = _session.Current!;
-        if (!me.Has(Permission.PosDiscount)) { Toasts.Error("Vous n'êtes pas autorisé à accorder des remises."); return; }
+        if (!me.Has(Permission.ApplyDiscount)) { Toasts.Error("Vous n'êtes pas autorisé à accorder des remises."); return; }
         // Non-owners share one ceiling across the whole ticket: the room left is the cap minus the
         // discounts on the other lines, capped at this line's gross. With a cap of 500, other
         // lines at 300 and a gross of 1000, this line may take at most 200.

@@ -103,7 +103,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModelBase
 
         if (product is null)
         {
-            Grid = Grids.FirstOrDefault(g => g.Kind == SizeGridKind.VetementStandard) ?? Grids.FirstOrDefault();
+            Grid = Grids.FirstOrDefault(g => g.Kind == SizeGridKind.Clothing) ?? Grids.FirstOrDefault();
             ColorOptions[0].IsSelected = true;
         }
         else

@@ -122,7 +122,7 @@ public sealed partial class ProductsViewModel(
             await OpenLabelsAsync(saved.Id);
     }
 
-    public bool CanPrintLabels => _session.Has(Permission.PrintBarcodeLabels);
+    public bool CanPrintLabels => _session.Has(Permission.SellAndDiscount);
 
     [RelayCommand]
     private Task LabelsAsync(Product? product)

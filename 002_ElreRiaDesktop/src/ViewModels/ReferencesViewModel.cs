@@ -8,7 +8,7 @@ using ElreRia.Domain;
 
 namespace ElreRia.Desktop.ViewModels;
 
-[RequiresPermission(Permission.ReferencesManage)]
+[RequiresPermission(Permission.ManageCatalog)]
 public sealed partial class ReferencesViewModel : ViewModelBase, INavigable
 {
     private readonly CatalogService _catalog;

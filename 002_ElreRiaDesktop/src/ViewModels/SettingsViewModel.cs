@@ -13,7 +13,7 @@ namespace ElreRia.Desktop.ViewModels;
 /// <summary>
 /// Paramètres de l'application : commerce, ticket, imprimante et maintenance.
 /// </summary>
-[RequiresPermission(Permission.ManageSettings)]
+[RequiresPermission(Permission.Settings)]
 public sealed partial class SettingsViewModel : ViewModelBase, INavigable
 {
     public const string DefaultPrinter = "Imprimante par défaut de Windows";

@@ -33,17 +33,17 @@ public sealed partial class ShellViewModel : ViewModelBase
     private static readonly NavEntry[] AllEntries =
     [
         new("Accueil", "\uE80F", "HomeViewModel", null),
-        new("Nouvelle vente", "\uE7BF", "PosViewModel", Permission.Sell),
-        new("Articles", "\uE7B8", "ProductsViewModel", Permission.ManageProducts),
-        new("Stock", "\uE8F1", "StockViewModel", Permission.ManageStock),
-        new("Achats", "\uE719", "PurchasesViewModel", Permission.ManagePurchases),
+        new("Nouvelle vente", "\uE7BF", "PosViewModel", Permission.Sales),
+        new("Articles", "\uE7B8", "ProductsViewModel", Permission.ManageCatalog),
+        new("Stock", "\uE8F1", "StockViewModel", Permission.Stock),
+        new("Achats", "\uE719", "PurchasesViewModel", Permission.Stock),
         new("Fournisseurs", "\uE806", "SuppliersViewModel", Permission.ManageSuppliers),
-        new("Clients", "\uE716", "CustomersViewModel", Permission.ManageCustomers),
+        new("Clients", "\uE716", "CustomersViewModel", Permission.ViewCustomers),
         new("Rapports", "\uE9D2", "ReportsViewModel", Permission.ViewReports),
         new("Employés", "\uE77B", "EmployeesViewModel", null),
-        new("Historique", "\uE81C", "HistoryViewModel", Permission.ViewHistory),
-        new("Caisse", "\uE8C7", "CashRegisterViewModel", Permission.UseCashRegister),
-        new("Paramètres", "\uE713", "SettingsViewModel", Permission.ManageSettings),
+        new("Historique", "\uE81C", "HistoryViewModel", Permission.SalesHistory),
+        new("Caisse", "\uE8C7", "CashRegisterViewModel", Permission.CashManage),
+        new("Paramètres", "\uE713", "SettingsViewModel", Permission.Settings),
     ];
 
     private readonly MainViewModel _main;

@@ -24,9 +24,9 @@ public sealed partial class StockMovementViewModel : DialogViewModelBase
 
     public override string Title => Operation switch
     {
-        StockOperation.In => "Entrée de stock",
-        StockOperation.Out => "Sortie de stock",
-        StockOperation.Adjust => "Correction de stock",
+        StockOperation.Entry => "Entrée de stock",
+        StockOperation.Exit => "Sortie de stock",
+        StockOperation.Correction => "Correction de stock",
         _ => "Inventaire"
     };
 
@@ -34,12 +34,12 @@ public sealed partial class StockMovementViewModel : DialogViewModelBase
 
     public string ProductName => _variant.FullName;
     public decimal CurrentQuantity => _variant.Quantity;
-    public bool ReasonRequired => Operation != StockOperation.In;
+    public bool ReasonRequired => Operation != StockOperation.Entry;
     public string QuantityLabel => Operation switch
     {
-        StockOperation.In => "Quantité ajoutée",
-        StockOperation.Out => "Quantité retirée",
-        StockOperation.Adjust => "Variation (+ ou −, ex. -2)",
+        StockOperation.Entry => "Quantité ajoutée",
+        StockOperation.Exit => "Quantité retirée",
+        StockOperation.Correction => "Variation (+ ou −, ex. -2)",
         _ => "Quantité comptée"
     };
 
@@ -75,9 +75,9 @@ public sealed partial class StockMovementViewModel : DialogViewModelBase
             // stock shows 8. Out subtracts q, and Count replaces the stock with q.
             return Operation switch
             {
-                StockOperation.In => CurrentQuantity + q,
-                StockOperation.Out => CurrentQuantity - q,
-                StockOperation.Adjust => CurrentQuantity + q,
+                StockOperation.Entry => CurrentQuantity + q,
+                StockOperation.Exit => CurrentQuantity - q,
+                StockOperation.Correction => CurrentQuantity + q,
                 _ => q
             };
         }

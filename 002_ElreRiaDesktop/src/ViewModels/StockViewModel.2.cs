@@ -11,7 +11,7 @@ using ElreRia.Desktop.Views;
 
 namespace ElreRia.Desktop.ViewModels;
 
-[RequiresPermission(Permission.ViewStock)]
+[RequiresPermission(Permission.Stock)]
 public sealed partial class StockViewModel(StockLookupService lookup, StockService stock, UserSession session,
     AdminService admin) : ViewModelBase, INavigable
 {
@@ -42,8 +42,8 @@ public sealed partial class StockViewModel(StockLookupService lookup, StockServi
     public ObservableCollection<string> MatrixSizes { get; } = [];
     public ObservableCollection<StockRow> MatrixRows { get; } = [];
 
-    public bool ShowCost => session.Has(Permission.ViewCost);
-    public bool CanEdit => session.Has(Permission.ManageStock);
+    public bool ShowCost => session.Has(Permission.SeeCost);
+    public bool CanEdit => session.Has(Permission.Stock);
 
     private List<Product> _all = [];
 
@@ -77,7 +77,7 @@ public sealed partial class StockViewModel(StockLookupService lookup, StockServi
         StockValue = _all.Sum(p => p.StockValue);
         ProductCount = _all.Count;
         LowCount = variants.Count(v => v.State == StockState.Low);
-        OutCount = variants.Count(v => v.State == StockState.Out);
+        OutCount = variants.Count(v => v.State == StockState.OutOfStock);
         ApplyFilter();
         // Setting Selected rebuilds the matrix and clears SelectedVariant, so the saved variant
         // has to be reselected afterwards from the new cells.
@@ -94,8 +94,8 @@ public sealed partial class StockViewModel(StockLookupService lookup, StockServi
         IEnumerable<Product> query = _all.Where(p => Filter switch
         {
             StockFilter.Low => p.Variants.Any(v => v.IsActive && v.State == StockState.Low),
-            StockFilter.Out => p.Variants.Any(v => v.IsActive && v.State == StockState.Out),
-            StockFilter.Alerts => p.State != StockState.Healthy,
+            StockFilter.Out => p.Variants.Any(v => v.IsActive && v.State == StockState.OutOfStock),
+            StockFilter.Alerts => p.State != StockState.InStock,
             _ => true
         });
         if (q.Length > 0)
@@ -186,7 +186,7 @@ public sealed partial class StockViewModel(StockLookupService lookup, StockServi
                 .Concat(ShowCost ? [(object?)v.Cost] : [])
                 .Concat([v.Price])
                 .Concat(ShowCost ? [(object?)v.StockValue] : [])
-                .Concat([v.Min, v.State == StockState.Low ? "Stock faible" : v.State == StockState.Out ? "Rupture" : "En stock"])
+                .Concat([v.Min, v.State == StockState.Low ? "Stock faible" : v.State == StockState.OutOfStock ? "Rupture" : "En stock"])
                 .ToList())).ToList();
         var sums = new List<(string, string)>
         {

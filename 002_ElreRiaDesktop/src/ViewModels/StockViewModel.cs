@@ -17,9 +17,9 @@ public sealed partial class StockCell : ObservableObject
     /// </summary>
     public string Text => Variant is null || !Variant.IsActive ? "—" : Variant.Quantity.ToString("0.###");
     /// <summary>
-    /// A missing variant reports Normal rather than failing.
+    /// A missing variant reports InStock rather than failing.
     /// </summary>
-    public StockState State => Variant?.State ?? StockState.Normal;
+    public StockState State => Variant?.State ?? StockState.InStock;
     [ObservableProperty] private bool _isSelected;
 }
 
