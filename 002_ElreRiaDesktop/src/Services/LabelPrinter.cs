@@ -45,7 +45,7 @@ public sealed class LabelPrinter
         var settings = await _settings.GetAsync();
         try
         {
-            var dialog = new System.Windows.Controls.PrintDialog();
+            var dialog = new PrintDialog();
             // With no label printer configured, the dialog keeps the system default queue.
             if (!string.IsNullOrWhiteSpace(settings.LabelPrinterName))
             {

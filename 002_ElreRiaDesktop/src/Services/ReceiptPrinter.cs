@@ -171,7 +171,7 @@ public sealed class ReceiptPrinter
     {
         try
         {
-            var dialog = new System.Windows.Controls.PrintDialog();
+            var dialog = new PrintDialog();
             using var server = new LocalPrintServer();
             PrintQueue queue;
             if (!string.IsNullOrWhiteSpace(printerName))
@@ -230,8 +230,8 @@ public sealed class ReceiptPrinter
         font = widthMm == 58 ? 10.5 : 12;
         // The panel width is taken as this count in millimetres: 48 gives about 181 DIP and 72
         // about 272 DIP.
-        int chars = widthMm == 58 ? 48 : 72;
-        return new StackPanel { Width = chars * 96 / 25.4, Background = System.Windows.Media.Brushes.White };
+        int printableMm = widthMm == 58 ? 48 : 72;
+        return new StackPanel { Width = printableMm * 96 / 25.4, Background = System.Windows.Media.Brushes.White };
     }
 
     private static void Add(Panel p, string text, double size, FontWeight weight, TextAlignment align) =>
@@ -280,7 +280,7 @@ public sealed class ReceiptPrinter
     }
 
     private static void Rule(Panel p) =>
-        p.Children.Add(new System.Windows.Controls.Border
+        p.Children.Add(new Border
         {
             BorderBrush = System.Windows.Media.Brushes.Black,
             BorderThickness = new Thickness(0, 0, 0, 1),

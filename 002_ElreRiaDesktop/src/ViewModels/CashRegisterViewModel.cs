@@ -9,7 +9,7 @@ using ElreRia.Domain;
 namespace ElreRia.Desktop.ViewModels;
 
 /// <summary>
-/// Caisse (FR008) : ouverture avec fonds initial, dépenses, clôture avec comptage
+/// Caisse : ouverture avec fonds initial, dépenses, clôture avec comptage
 /// (écart), historique des clôtures et ré-édition (impression) + export PDF des rapports.
 /// </summary>
 [RequiresPermission(Permission.CashManage)]
@@ -52,13 +52,13 @@ public sealed partial class CashRegisterViewModel : ViewModelBase, INavigable
             History.Add(new HistoryRow(session));
     }
 
-    public sealed record HistoryRow(CashSession S)
+    public sealed record HistoryRow(CashSession Session)
     {
         /// <summary>
         /// A null Difference, meaning the cash was never counted, is neither short nor over.
         /// </summary>
-        public bool IsShort => S.Difference is < 0;
-        public bool IsOver => S.Difference is > 0;
+        public bool IsShort => Session.Difference is < 0;
+        public bool IsOver => Session.Difference is > 0;
     }
 
     [RelayCommand]
@@ -118,7 +118,7 @@ public sealed partial class CashRegisterViewModel : ViewModelBase, INavigable
         if (vm.ExportPdf) await RunAsync(() => ExportAsync(closed));
     }
 
-    /// <summary>Ré-imprime le rapport d'une clôture passée (FR008).</summary>
+    /// <summary>Ré-imprime le rapport d'une clôture passée.</summary>
     [RelayCommand]
     private async Task ReprintAsync(CashSession? session)
     {
@@ -165,19 +165,19 @@ public sealed partial class CashRegisterViewModel : ViewModelBase, INavigable
     public static List<(string, string)> ReportRows(CashSummary s, string currency)
     {
         string M(decimal v) => Money.Format(v, currency);
-        var x = s.Session;
+        var session = s.Session;
         var rows = new List<(string, string)>
         {
-            ("Ouverture", $"{x.OpenedAt:dd/MM/yyyy HH:mm}"),
-            ("Ouverte par", x.OpenedBy?.DisplayName ?? "—"),
+            ("Ouverture", $"{session.OpenedAt:dd/MM/yyyy HH:mm}"),
+            ("Ouverte par", session.OpenedBy?.DisplayName ?? "—"),
         };
         // Closing time and author appear only for a closed session, so a live drawer report omits
         // them.
-        if (x.ClosedAt is { } closedAt) { rows.Add(("Clôture", $"{closedAt:dd/MM/yyyy HH:mm}")); rows.Add(("Clôturée par", x.ClosedBy?.DisplayName ?? "—")); }
+        if (session.ClosedAt is { } closedAt) { rows.Add(("Clôture", $"{closedAt:dd/MM/yyyy HH:mm}")); rows.Add(("Clôturée par", session.ClosedBy?.DisplayName ?? "—")); }
         rows.AddRange(
         [
             ("Nombre de ventes", $"{s.SaleCount}"),
-            ("Fonds initial", M(x.OpeningFloat)),
+            ("Fonds initial", M(session.OpeningFloat)),
             ("Ventes espèces", M(s.CashSales)),
             ("Paiements carte", M(s.CardSales)),
             ("Autres paiements", M(s.OtherSales)),
@@ -185,11 +185,11 @@ public sealed partial class CashRegisterViewModel : ViewModelBase, INavigable
             ("Dépenses", "-" + M(s.Expenses)),
             ("TOTAL THÉORIQUE", M(s.ExpectedCash)),
         ]);
-        if (x.CountedCash is { } counted) rows.Add(("Montant compté", M(counted)));
+        if (session.CountedCash is { } counted) rows.Add(("Montant compté", M(counted)));
         // Only a positive gap gets an explicit "+"; a negative one keeps the sign from
         // Money.Format, so -500 shows as a shortfall and 0 shows unsigned.
-        if (x.Difference is { } diff) rows.Add(("ÉCART", (diff > 0 ? "+" : "") + M(diff)));
-        if (!string.IsNullOrWhiteSpace(x.Notes)) rows.Add(("Notes", x.Notes!));
+        if (session.Difference is { } diff) rows.Add(("ÉCART", (diff > 0 ? "+" : "") + M(diff)));
+        if (!string.IsNullOrWhiteSpace(session.Notes)) rows.Add(("Notes", session.Notes!));
         return rows;
     }
 }

@@ -8,7 +8,7 @@ using ElreRia.Domain;
 
 namespace ElreRia.Desktop.ViewModels;
 
-/// Filtro de empleado (Id null para "todos").
+/// Employee filter (Id null for "all").
 public sealed record EmployeeFilter(int? Id, string Name);
 
 [RequiresPermission(Permission.SalesHistory)]
@@ -42,7 +42,7 @@ public sealed partial class HistoryViewModel(
     [ObservableProperty]
     private string _periodLabel = "";
 
-    /// Solo el dueño filtra por empleado.
+    /// Only the owner filters by employee.
     public bool IsOwner => session.Current?.IsOwner ?? false;
 
     public bool IsCustom => Kind == PeriodKind.Custom;
@@ -64,7 +64,7 @@ public sealed partial class HistoryViewModel(
         if (IsCustom) _ = LoadAsync();
     }
 
-    /// <summary>Cambiar Employee dispara la búsqueda.</summary>
+    /// <summary>Changing Employee triggers the search.</summary>
     partial void OnEmployeeChanged(EmployeeFilter? value) => _ = LoadAsync();
 
     public async Task OnNavigatedToAsync(object? parameter)

@@ -59,8 +59,8 @@ public sealed partial class HomeViewModel : ViewModelBase, INavigable
         // is null and the greeting keeps an empty gap.
         var salutation = h < 18 ? "Bonjour" : "Bonsoir";
         var name = _session.Current?.DisplayName;
-        var settings0 = await _settings.GetAsync();
-        Greeting = $"{salutation} {name}, bienvenue chez {settings0.ShopName}";
+        var settings = await _settings.GetAsync();
+        Greeting = $"{salutation} {name}, bienvenue chez {settings.ShopName}";
 
         Categories.Clear();
         // Only top-level categories (ParentId null) whose Id is not listed in

@@ -72,7 +72,7 @@ public sealed partial class PartyEditorViewModel : DialogViewModelBase
         // as typed.
         Toasts.Success($"« {Name.Trim()} » enregistré.");
         Close(true);
-    }, null);
+    });
 
     [RelayCommand]
     private void Cancel() => Close(false);

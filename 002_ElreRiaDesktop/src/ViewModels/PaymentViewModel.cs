@@ -68,7 +68,7 @@ public sealed partial class PaymentViewModel : DialogViewModelBase
     /// </summary>
     public decimal Received =>
         IsCash
-            ? Application.ImportService.TryParseDecimal(AmountText, out var v) ? v : 0m
+            ? ImportService.TryParseDecimal(AmountText, out var v) ? v : 0m
             : Total;
     /// <summary>
     /// Clamped at zero, so a short cash amount shows no negative change.
@@ -101,9 +101,9 @@ public sealed partial class PaymentViewModel : DialogViewModelBase
 /// <summary>Tickets de caisse en attente (rappel) — mis de côté avant encaissement.</summary>
 public sealed partial class HeldSalesViewModel : DialogViewModelBase
 {
-    private readonly Application.SaleService _sales;
+    private readonly SaleService _sales;
 
-    public HeldSalesViewModel(Application.SaleService sales)
+    public HeldSalesViewModel(SaleService sales)
     {
         _sales = sales;
         Items = [];

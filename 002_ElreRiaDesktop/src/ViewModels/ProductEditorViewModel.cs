@@ -301,7 +301,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModelBase
                 ? await _catalog.UpdateProductAsync(id, input)
                 : await _catalog.CreateProductAsync(input);
         }
-        catch (ElreRia.Domain.BusinessException ex)
+        catch (BusinessException ex)
         {
             Error = ex.Message;
             return;

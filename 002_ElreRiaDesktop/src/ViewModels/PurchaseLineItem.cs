@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using ElreRia.Application;
 using ElreRia.Domain;
 
 namespace ElreRia.Desktop.ViewModels;
@@ -24,12 +25,12 @@ public sealed partial class PurchaseLineItem : ObservableObject
 
     /// <summary>Parsed quantity (null until a valid whole number &gt; 0 is entered).</summary>
     public decimal? Quantity =>
-        ElreRia.Application.ImportService.TryParseDecimal(QuantityText, out var q) && q > 0 && q == decimal.Truncate(q)
+        ImportService.TryParseDecimal(QuantityText, out var q) && q > 0 && q == decimal.Truncate(q)
             ? q : null;
 
     /// <summary>Parsed unit cost (null until a valid non-negative number is entered).</summary>
     public decimal? Cost =>
-        ElreRia.Application.ImportService.TryParseDecimal(CostText, out var c) && c >= 0 ? c : null;
+        ImportService.TryParseDecimal(CostText, out var c) && c >= 0 ? c : null;
 
     /// <summary>
     /// Any unparsed field counts as 0, so an invalid line totals 0 rather than failing; for example

@@ -17,7 +17,7 @@ public sealed partial class ReferencesViewModel : ViewModelBase, INavigable
     {
         _catalog = catalog;
         Grids = new ObservableCollection<SizeGrid>();
-        Colors = new ObservableCollection<Domain.Color>();
+        Colors = new ObservableCollection<Color>();
         Brands = new ObservableCollection<Brand>();
         Collections = new ObservableCollection<Collection>();
         _gridName = "";
@@ -36,7 +36,7 @@ public sealed partial class ReferencesViewModel : ViewModelBase, INavigable
     }
 
     public ObservableCollection<SizeGrid> Grids { get; }
-    public ObservableCollection<Domain.Color> Colors { get; }
+    public ObservableCollection<Color> Colors { get; }
     public ObservableCollection<Brand> Brands { get; }
     public ObservableCollection<Collection> Collections { get; }
 
@@ -79,11 +79,11 @@ public sealed partial class ReferencesViewModel : ViewModelBase, INavigable
         // without edits keeps the same order.
         GridSizes = value is null
             ? ""
-            : string.Join(System.Environment.NewLine, value.Sizes.OrderBy(s => s.SortOrder).Select(s => s.Label));
+            : string.Join(Environment.NewLine, value.Sizes.OrderBy(s => s.SortOrder).Select(s => s.Label));
         GridActive = value?.IsActive ?? true;
     }
 
-    partial void OnSelectedColorChanged(Domain.Color? value)
+    partial void OnSelectedColorChanged(Color? value)
     {
         ColorName = value?.Name ?? "";
         // This is the same default hex as the constructor sets.
@@ -142,7 +142,7 @@ public sealed partial class ReferencesViewModel : ViewModelBase, INavigable
 
     // ── Colors ───────────────────────────────────────────────────────
 
-    [ObservableProperty] private Domain.Color? _selectedColor;
+    [ObservableProperty] private Color? _selectedColor;
     [ObservableProperty, NotNull] private string? _colorName;
     [ObservableProperty, NotNull] private string? _colorHex;
     [ObservableProperty] private bool _colorActive;

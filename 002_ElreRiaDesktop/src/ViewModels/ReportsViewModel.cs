@@ -23,10 +23,10 @@ namespace ElreRia.Desktop.ViewModels
         private PeriodKind _kind;
 
         [ObservableProperty]
-        private System.DateTime? _customFrom;
+        private DateTime? _customFrom;
 
         [ObservableProperty]
-        private System.DateTime? _customTo;
+        private DateTime? _customTo;
 
         [ObservableProperty]
         private SalesReport? _report;
@@ -46,10 +46,10 @@ namespace ElreRia.Desktop.ViewModels
             _kind = PeriodKind.Last30Days;
             // The custom dates start on the last thirty days so that switching to custom mode
             // shows the same span.
-            _customFrom = System.DateTime.Today.AddDays(-30);
-            _customTo = System.DateTime.Today;
-            _dailyValues = System.Array.Empty<decimal>();
-            _dailyLabels = System.Array.Empty<string>();
+            _customFrom = DateTime.Today.AddDays(-30);
+            _customTo = DateTime.Today;
+            _dailyValues = Array.Empty<decimal>();
+            _dailyLabels = Array.Empty<string>();
         }
 
         public bool IsCustom => Kind == PeriodKind.Custom;
@@ -67,14 +67,14 @@ namespace ElreRia.Desktop.ViewModels
             _ = LoadAsync();
         }
 
-        partial void OnCustomFromChanged(System.DateTime? value)
+        partial void OnCustomFromChanged(DateTime? value)
         {
             // Date changes reload only in custom mode, since the preset periods ignore these
             // dates.
             if (IsCustom) _ = LoadAsync();
         }
 
-        partial void OnCustomToChanged(System.DateTime? value)
+        partial void OnCustomToChanged(DateTime? value)
         {
             if (IsCustom) _ = LoadAsync();
         }
@@ -88,7 +88,7 @@ namespace ElreRia.Desktop.ViewModels
                 if (IsCustom && CustomFrom > CustomTo)
                     throw new BusinessException("La date de début doit précéder la date de fin.");
 
-                var report = await _reports.BuildAsync(ReportPeriod.For(Kind, System.DateTime.Now, CustomFrom, CustomTo));
+                var report = await _reports.BuildAsync(ReportPeriod.For(Kind, DateTime.Now, CustomFrom, CustomTo));
                 Report = report;
                 DailyValues = report.Daily.Select(d => d.Revenue).ToList();
                 // Up to a week of days shows the weekday name with the day number; longer periods
@@ -98,7 +98,7 @@ namespace ElreRia.Desktop.ViewModels
                 // ShowProfit is not set through a generated property, so its change is raised by
                 // hand after each new report.
                 OnPropertyChanged(nameof(ShowProfit));
-            }, null);
+            });
 
         [RelayCommand]
         private Task ExportExcelAsync() => ExportAsync(pdf: false);
@@ -126,8 +126,7 @@ namespace ElreRia.Desktop.ViewModels
                 string title = "Rapport des ventes — " + report.Period.Label;
                 var summary = Summary(report);
                 var sections = Sections(report);
-                var shopSettings = await _settings.GetAsync();
-                string shop = shopSettings.ShopName;
+                string shop = (await _settings.GetAsync()).ShopName;
                 // Writing the file runs on a worker thread so the window stays responsive during
                 // export.
                 await Task.Run(() =>

@@ -31,7 +31,7 @@ namespace ElreRia.Desktop.ViewModels
 
         /// <summary>Returned quantity, if the entry is valid.</summary>
         public decimal? Quantity
-            => ImportService.TryParseDecimal(QuantityText, out decimal value) ? value : (decimal?)null;
+            => ImportService.TryParseDecimal(QuantityText, out decimal value) ? value : null;
 
         /// <summary>True when the quantity is incorrect.</summary>
         public bool IsInvalid

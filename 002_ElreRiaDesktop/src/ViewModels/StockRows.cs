@@ -23,16 +23,16 @@ public sealed partial class StockCell : ObservableObject
     [ObservableProperty] private bool _isSelected;
 }
 
-public sealed record MovementRow(StockMovement M)
+public sealed record MovementRow(StockMovement Movement)
 {
     /// <summary>
     /// Zero counts as incoming, so a movement with quantity 0 shows as stock in.
     /// </summary>
-    public bool IsIn => M.Quantity >= 0m;
+    public bool IsIn => Movement.Quantity >= 0m;
     /// <summary>
     /// Unlisted types fall back to the enum name untranslated.
     /// </summary>
-    public string TypeLabel => M.Type switch
+    public string TypeLabel => Movement.Type switch
     {
         StockMovementType.Sale => "Vente",
         StockMovementType.SaleVoid => "Annulation de vente",
@@ -43,6 +43,6 @@ public sealed record MovementRow(StockMovement M)
         StockMovementType.Correction => "Correction",
         StockMovementType.Inventory => "Inventaire",
         StockMovementType.OpeningStock => "Stock initial",
-        _ => M.Type.ToString()
+        _ => Movement.Type.ToString()
     };
 }

@@ -26,12 +26,12 @@ public sealed partial class StockViewModel(StockLookupService lookup, StockServi
             return;
         }
         if (!Dialogs.Confirm("Annuler le mouvement",
-            $"Annuler ce mouvement ({row.M.Quantity:+0.###;-0.###} sur « {row.M.Variant?.FullName} ») ?\n" +
+            $"Annuler ce mouvement ({row.Movement.Quantity:+0.###;-0.###} sur « {row.Movement.Variant?.FullName} ») ?\n" +
             "Un mouvement inverse sera enregistré.", "Annuler le mouvement", true))
             return;
         // Lists are reloaded only when the reversal succeeded. Both lists are refreshed because
         // the reversal changes quantities and adds a movement.
-        if (await RunAsync(() => admin.ReverseStockMovementAsync(row.M.Id), "Mouvement annulé, stock corrigé."))
+        if (await RunAsync(() => admin.ReverseStockMovementAsync(row.Movement.Id), "Mouvement annulé, stock corrigé."))
             await RunAsync(async () => { await LoadAsync(); await LoadHistoryCoreAsync(); });
     }
 

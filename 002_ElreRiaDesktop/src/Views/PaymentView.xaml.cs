@@ -15,7 +15,7 @@ public partial class PaymentView : UserControl
     // the one that is bound to the selected method
     private void MethodLoaded(object sender, RoutedEventArgs e)
     {
-        if (sender is RadioButton rb && DataContext is PaymentViewModel { } vm
+        if (sender is RadioButton rb && DataContext is PaymentViewModel vm
                                     && ReferenceEquals(rb.DataContext, vm.SelectedMethod))
             rb.IsChecked = true;
     }

@@ -38,10 +38,10 @@ public partial class PosView : UserControl
         // Deferred at Input priority so the element that just took focus is the one checked, not
         // the scan box.
         ScanBox.LostKeyboardFocus += (_, _) =>
-            Dispatcher.BeginInvoke(new Action(() =>
+            Dispatcher.BeginInvoke(() =>
             {
                 if (ShouldReclaimFocus()) FocusScan();
-            }), System.Windows.Threading.DispatcherPriority.Input);
+            }, System.Windows.Threading.DispatcherPriority.Input);
 
         // Physical typing anywhere on the screen lands in the scan box.
         PreviewTextInput += RedirectTyping;
