@@ -48,7 +48,7 @@ public sealed partial class DatabaseInitializer
     /// <summary>Contrôle d'intégrité SQLite.</summary>
     public static async Task<string> IntegrityCheckAsync(string dbPath)
     {
-        await using var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={dbPath};Mode=ReadOnly;Pooling=False");
+        await using var conn = new SqliteConnection($"Data Source={dbPath};Mode=ReadOnly;Pooling=False");
         await conn.OpenAsync();
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = "PRAGMA integrity_check;";
