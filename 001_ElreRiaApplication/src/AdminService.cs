@@ -7,7 +7,7 @@ namespace ElreRia.Application;
 public sealed class AdminService : ServiceBase
 {
     private readonly BackupService backups;
-    public AdminService(IDbContextFactory<ElreRiaDbContext> f, UserSession s, TimeProvider c, BackupService backups) : base(f, s, c) => this.backups = backups;
+    public AdminService(IDbContextFactory<ElreRiaDbContext> factory, UserSession session, TimeProvider clock, BackupService backups) : base(factory, session, clock) => this.backups = backups;
 
     public async Task<string> ResetActivityAsync()
     {
@@ -36,7 +36,7 @@ public sealed class AdminService : ServiceBase
         // Stock movements are deleted, so quantities are set to zero directly rather than through
         // ApplyStock, which would write new movements.
         await db.ProductVariants.ExecuteUpdateAsync(u => u.SetProperty(v => v.Quantity, 0).SetProperty(v => v.ReservedQuantity, 0));
-        DbExtensions.Audit(db, owner.Id, "Remise à zéro de l'activité", "Sauvegarde préalable : " + Path.GetFileName(backup), Now);
+        db.Audit(owner.Id, "Remise à zéro de l'activité", "Sauvegarde préalable : " + Path.GetFileName(backup), Now);
         await db.SaveChangesAsync();
         await tx.CommitAsync();
         return backup;
@@ -67,7 +67,7 @@ public sealed class AdminService : ServiceBase
         // The total is recomputed from rounded line totals, so it is a sum of already rounded
         // amounts.
         purchase.SupplierId = req.SupplierId; purchase.InvoiceNumber = req.InvoiceNumber?.Trim(); purchase.Date = req.Date; purchase.Notes = req.Notes?.Trim(); purchase.Total = purchase.Lines.Sum(l => l.LineTotal);
-        DbExtensions.Audit(db, owner.Id, "Modification achat", $"{purchase.Number} — nouveau total {purchase.Total:N2} DA", Now); await db.SaveChangesAsync(); await tx.CommitAsync(); return purchase;
+        db.Audit(owner.Id, "Modification achat", $"{purchase.Number} — nouveau total {purchase.Total:N2} DA", Now); await db.SaveChangesAsync(); await tx.CommitAsync(); return purchase;
     }
     public async Task DeletePurchaseAsync(int purchaseId)
     {
@@ -78,7 +78,7 @@ public sealed class AdminService : ServiceBase
         // These reversal movements carry no purchase id, unlike the ones written when a purchase
         // is edited, because the purchase row is removed here.
         foreach (var line in purchase.Lines) db.ApplyStock(variants[line.VariantId], -line.Quantity, StockMovementType.Correction, owner.Id, Now, "Suppression achat " + purchase.Number, line.UnitCost);
-        db.Purchases.Remove(purchase); DbExtensions.Audit(db, owner.Id, "Suppression achat", $"{purchase.Number} — {purchase.Total:N2} DA", Now); await db.SaveChangesAsync(); await tx.CommitAsync();
+        db.Purchases.Remove(purchase); db.Audit(owner.Id, "Suppression achat", $"{purchase.Number} — {purchase.Total:N2} DA", Now); await db.SaveChangesAsync(); await tx.CommitAsync();
     }
     public async Task DeleteProductAsync(int productId)
     {
@@ -92,7 +92,7 @@ public sealed class AdminService : ServiceBase
         // Movements for the product's variants are bulk-deleted before the product is removed;
         // this runs immediately, not at SaveChanges.
         await db.StockMovements.Where(m => m.Variant.ProductId == productId).ExecuteDeleteAsync();
-        db.Products.Remove(product); DbExtensions.Audit(db, owner.Id, "Suppression article", product.Name, Now); await db.SaveChangesAsync(); await tx.CommitAsync();
+        db.Products.Remove(product); db.Audit(owner.Id, "Suppression article", product.Name, Now); await db.SaveChangesAsync(); await tx.CommitAsync();
     }
     public async Task DeleteSupplierAsync(int supplierId)
     {
@@ -102,7 +102,7 @@ public sealed class AdminService : ServiceBase
         // Products keep existing but lose their supplier link; this bulk update runs before and
         // outside SaveChanges, with no transaction in this method.
         await db.Products.Where(p => p.SupplierId == supplierId).ExecuteUpdateAsync(u => u.SetProperty(p => p.SupplierId, (int?)null));
-        db.Suppliers.Remove(s); DbExtensions.Audit(db, owner.Id, "Suppression fournisseur", s.Name, Now); await db.SaveChangesAsync();
+        db.Suppliers.Remove(s); db.Audit(owner.Id, "Suppression fournisseur", s.Name, Now); await db.SaveChangesAsync();
     }
     public async Task DeleteCustomerAsync(int customerId)
     {
@@ -114,7 +114,7 @@ public sealed class AdminService : ServiceBase
         var c = await db.Customers.FirstOrDefaultAsync(x => x.Id == customerId)
             ?? throw new BusinessException("Client introuvable.");
         db.Customers.Remove(c);
-        DbExtensions.Audit(db, owner.Id, "Suppression client", c.Name, Now);
+        db.Audit(owner.Id, "Suppression client", c.Name, Now);
         await db.SaveChangesAsync();
     }
     public async Task ReverseStockMovementAsync(int movementId)
@@ -130,6 +130,6 @@ public sealed class AdminService : ServiceBase
         // The reversal applies the opposite quantity, keeping the original movement and adding a
         // new adjustment.
         db.ApplyStock(v, -m.Quantity, StockMovementType.Correction, owner.Id, Now, $"Annulation du mouvement #{m.Id}", m.UnitCost);
-        DbExtensions.Audit(db, owner.Id, "Annulation mouvement de stock", $"#{m.Id} {v.FullName} {-m.Quantity:+0.###;-0.###}", Now); await db.SaveChangesAsync(); await tx.CommitAsync();
+        db.Audit(owner.Id, "Annulation mouvement de stock", $"#{m.Id} {v.FullName} {-m.Quantity:+0.###;-0.###}", Now); await db.SaveChangesAsync(); await tx.CommitAsync();
     }
 }

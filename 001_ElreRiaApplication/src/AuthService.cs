@@ -6,7 +6,7 @@ namespace ElreRia.Application;
 
 public sealed record UserInput(string Username, string? DisplayName, string? Password, int? RoleId, Permission Permissions, decimal MaxDiscount, bool IsActive);
 
-public sealed class AuthService(IDbContextFactory<ElreRiaDbContext> f, UserSession s, TimeProvider c) : ServiceBase(f, s, c)
+public sealed class AuthService(IDbContextFactory<ElreRiaDbContext> factory, UserSession session, TimeProvider clock) : ServiceBase(factory, session, clock)
 {
     public const int MaxFailedLogins = 5;
 

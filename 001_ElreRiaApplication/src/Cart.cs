@@ -5,7 +5,7 @@ using ElreRia.Domain;
 
 namespace ElreRia.Application;
 
-/// <summary>Ligne de panier en mémoire (la base n'est écrite qu'au paiement — invariant 9).
+/// <summary>Ligne de panier en mémoire (la base n'est écrite qu'au paiement).
 /// Implémente INotifyPropertyChanged pour que la vue principale se mette à jour tout seul.</summary>
 public sealed class CartLine : INotifyPropertyChanged
 {
@@ -25,7 +25,7 @@ public sealed class CartLine : INotifyPropertyChanged
     /// </summary>
     public decimal Quantity { get => _quantity; set { _quantity = value; Changed(nameof(Quantity)); Changed(nameof(Gross)); Changed(nameof(LineTotal)); } }
     public decimal Discount { get => _discount; set { _discount = value; Changed(nameof(Discount)); Changed(nameof(LineTotal)); } }
-    /// <summary>Montant brut de la ligne : quantité × prix (TTC normal), arrondi au centime (invariant 6).</summary>
+    /// <summary>Montant brut de la ligne : quantité × prix (TTC normal), arrondi au centime.</summary>
     public decimal Gross => Money.Round(Quantity * UnitPrice);
     /// <summary>
     /// The discount is subtracted from the rounded gross, so with quantity 3 at 3.335 the gross is
@@ -37,7 +37,7 @@ public sealed class CartLine : INotifyPropertyChanged
     private void Changed([CallerMemberName] string? name = null) => PropertyChanged?.Invoke(this, new(name));
 }
 
-/// <summary>Panier temporaire : aucune écriture base tant que la vente n'est pas payée (invariant 9).
+/// <summary>Panier temporaire : aucune écriture base tant que la vente n'est pas payée.
 /// Implémente INotifyPropertyChanged pour que les totaux affichés bougent à chaque changement.</summary>
 public sealed class Cart : INotifyPropertyChanged
 {
@@ -90,7 +90,7 @@ public sealed class Cart : INotifyPropertyChanged
             UnitPrice = variant.Price,
             Quantity = quantity,
         };
-        Lines.Insert(0, line); // assorti #4 : dernier ajouté visible tout de suite
+        Lines.Insert(0, line); // dernier ajouté visible tout de suite
         return line;
     }
 

@@ -18,7 +18,7 @@ public sealed record CashSummary(CashSession Session, decimal CashSales, decimal
     public decimal ExpectedCash => Session.OpeningFloat + CashSales - Refunds - Expenses;
 }
 
-public sealed class CashService(IDbContextFactory<ElreRia.Infrastructure.ElreRiaDbContext> f, UserSession s, TimeProvider c) : ServiceBase(f, s, c)
+public sealed class CashService(IDbContextFactory<ElreRiaDbContext> factory, UserSession session, TimeProvider clock) : ServiceBase(factory, session, clock)
 {
     public async Task<CashSession?> CurrentAsync()
     {

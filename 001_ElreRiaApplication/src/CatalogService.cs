@@ -7,7 +7,7 @@ namespace ElreRia.Application;
 /// <summary>Gestion du catalogue et de ses articles pour le propriétaire.</summary>
 public sealed class CatalogService : ServiceBase
 {
-    public CatalogService(IDbContextFactory<ElreRiaDbContext> f, UserSession s, TimeProvider c) : base(f, s, c) { }
+    public CatalogService(IDbContextFactory<ElreRiaDbContext> factory, UserSession session, TimeProvider clock) : base(factory, session, clock) { }
 
     public async Task<List<Category>> ListCategoriesAsync(bool includeInactive = false)
     {
@@ -332,7 +332,7 @@ public sealed class CatalogService : ServiceBase
         // without this save the id would still be 0 and every SKU would start with 00000.
         await db.SaveChangesAsync(); // l'article reçoit son identifiant, utilisé dans les SKU
 
-        var created = new List<(ProductVariant var, decimal qty)>();
+        var created = new List<(ProductVariant variant, decimal qty)>();
         foreach (var vi in input.Variants)
             created.Add((await AddVariantAsync(db, p, vi, sizes, colors), vi.InitialQuantity));
         await db.SaveChangesAsync();
@@ -383,7 +383,7 @@ public sealed class CatalogService : ServiceBase
         p.SalePrice = input.SalePrice;
         p.UpdatedAt = Now;
 
-        var added = new List<(ProductVariant var, decimal qty)>();
+        var added = new List<(ProductVariant variant, decimal qty)>();
         foreach (var vi in input.Variants)
         {
             var existing = Match(p, vi);

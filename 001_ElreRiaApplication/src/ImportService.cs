@@ -11,7 +11,7 @@ public sealed class ImportService : ServiceBase
 {
     private const string UniqueSize = "TU";
 
-    public ImportService(IDbContextFactory<ElreRiaDbContext> f, UserSession s, TimeProvider c) : base(f, s, c) { }
+    public ImportService(IDbContextFactory<ElreRiaDbContext> factory, UserSession session, TimeProvider clock) : base(factory, session, clock) { }
 
     /// <summary>
     /// Lit le fichier (Excel .xlsx ou CSV) et renvoie tous les articles
@@ -34,7 +34,7 @@ public sealed class ImportService : ServiceBase
         var existingCodes = (await db.ProductVariants.Select(v => v.Barcode).ToListAsync()).ToHashSet()!;
         var existingNames = (await db.Products.Select(p => p.Name).ToListAsync())
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var grids = (await db.Sizes.Select(x => x.Label).ToListAsync()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var sizeLabels = (await db.Sizes.Select(x => x.Label).ToListAsync()).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var seenCodes = new HashSet<string>();
         var seenKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var rows = new List<ImportRow>();
@@ -79,7 +79,7 @@ public sealed class ImportService : ServiceBase
             if (r.Name.Length == 0) errors.Add("nom manquant");
             // Quantities must be whole numbers. A decimal value such as 2.5 is rejected here.
             if (r.Quantity != decimal.Truncate(r.Quantity)) errors.Add("quantité non entière");
-            if (r.Size is not null && !grids.Contains(r.Size))
+            if (r.Size is not null && !sizeLabels.Contains(r.Size))
                 errors.Add($"taille « {r.Size} » absente des grilles");
 
             // The duplicate key treats a missing size as the one-size label, so a blank size and

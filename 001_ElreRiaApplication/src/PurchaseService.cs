@@ -7,7 +7,7 @@ namespace ElreRia.Application;
 /// <summary>Achat fournisseur : entrée de stock avec mise à jour du prix d'achat.</summary>
 public sealed class PurchaseService : ServiceBase
 {
-    public PurchaseService(IDbContextFactory<ElreRiaDbContext> f, UserSession s, TimeProvider c) : base(f, s, c) { }
+    public PurchaseService(IDbContextFactory<ElreRiaDbContext> factory, UserSession session, TimeProvider clock) : base(factory, session, clock) { }
 
     internal static void ValidateLines(PurchaseRequest req)
     {

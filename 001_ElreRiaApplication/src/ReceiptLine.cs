@@ -1,6 +1,3 @@
-using ElreRia.Domain;
-using ElreRia.Licensing;
-
 namespace ElreRia.Application;
 
 /// <summary>Données découplées de l'EF pour le ticket et les reçus PDF.</summary>

@@ -6,7 +6,7 @@ namespace ElreRia.Application;
 
 public sealed class ReportService : ServiceBase
 {
-    public ReportService(IDbContextFactory<ElreRiaDbContext> f, UserSession s, TimeProvider c) : base(f, s, c) { }
+    public ReportService(IDbContextFactory<ElreRiaDbContext> factory, UserSession session, TimeProvider clock) : base(factory, session, clock) { }
 
     /// <summary>Rapport complet sur une période. Gestionnaire uniquement.</summary>
     public async Task<SalesReport> BuildAsync(ReportPeriod period)
@@ -66,7 +66,7 @@ public sealed class ReportService : ServiceBase
             {
                 // Quantity net of returns on each line; a fully returned line counts zero but its
                 // product still appears in the list.
-                var sold = g.Sum(l => (decimal)(l.Quantity - l.ReturnedQuantity));    // net des retours
+                var sold = g.Sum(l => l.Quantity - l.ReturnedQuantity);    // net des retours
                 // CA du produit = lignes − prorata des retours.
                 var rev = g.Sum(l => l.Quantity == 0 ? 0 : l.LineTotal * (l.Quantity - l.ReturnedQuantity) / l.Quantity);
                 var cost = g.Sum(l => (l.Quantity - l.ReturnedQuantity) * l.UnitCost);
@@ -106,9 +106,9 @@ public sealed class ReportService : ServiceBase
                 CostOfGoods = withProfit ? costAmt : null,
                 GrossProfit = withProfit ? netRevenue - costAmt : null,
                 AverageTicket = sales.Count == 0 ? 0 : Money.Round(grossSales / sales.Count),
-                Purchases = await db.Purchases.AsNoTracking()
+                Purchases = (await db.Purchases.AsNoTracking()
                     .Where(p => p.Date >= period.From && p.Date < period.To)
-                    .Select(p => p.Total).ToListAsync() is { } pur ? pur.Sum() : 0,
+                    .Select(p => p.Total).ToListAsync()).Sum(),
                 // Retours hors annulations (les annulations sont comptées à part).
                 ReturnsCount = returns.Count(r => r.Sale?.CancelledAt != r.CreatedAt),
                 CancellationsCount = sales.Count(x => x.Status == SaleStatus.Cancelled),

@@ -13,7 +13,7 @@ public sealed class SaleService : ServiceBase
 {
     private readonly SettingsService _settings;
 
-    public SaleService(IDbContextFactory<ElreRiaDbContext> f, UserSession s, TimeProvider c, SettingsService settings) : base(f, s, c)
+    public SaleService(IDbContextFactory<ElreRiaDbContext> factory, UserSession session, TimeProvider clock, SettingsService settings) : base(factory, session, clock)
         => _settings = settings;
 
     public async Task<List<PaymentMethod>> PaymentMethodsAsync()
@@ -334,10 +334,10 @@ public sealed class SaleService : ServiceBase
             var remaining = saleLine.Quantity - saleLine.ReturnedQuantity;
             // arrondi au centime sur le cumul rendu : les retours successifs d'une ligne totalisent
             // exactement la ligne, le dernier prend le reliquat
-            var lineRemaining = Money.Round(saleLine.LineTotal * saleLine.ReturnedQuantity / saleLine.Quantity);
+            var refunded = Money.Round(saleLine.LineTotal * saleLine.ReturnedQuantity / saleLine.Quantity);
             var amount = rl.Quantity == remaining
-                ? saleLine.LineTotal - lineRemaining
-                : Money.Round(saleLine.LineTotal * (saleLine.ReturnedQuantity + rl.Quantity) / saleLine.Quantity) - lineRemaining;
+                ? saleLine.LineTotal - refunded
+                : Money.Round(saleLine.LineTotal * (saleLine.ReturnedQuantity + rl.Quantity) / saleLine.Quantity) - refunded;
             saleLine.ReturnedQuantity += rl.Quantity;
             ret.Lines.Add(new SaleReturnLine { SaleLineId = saleLine.Id, VariantId = saleLine.VariantId, Quantity = rl.Quantity, Amount = amount, Restock = rl.Restock });
             ret.RefundAmount += amount;

@@ -1,6 +1,6 @@
 namespace ElreRia.Application;
 
-/// <summary>Anti-rebond des codes-barres (invariant 2) : deux lectures du même code à moins de
+/// <summary>Anti-rebond des codes-barres : deux lectures du même code à moins de
 /// WindowMs l'une de l'autre sont une seule. Un deuxième exemplaire réel = code différent.
 /// Application-only : pas d'I/O, pas d'horloge interne — le clock est passé en paramètre.</summary>
 public sealed class ScanDebouncer

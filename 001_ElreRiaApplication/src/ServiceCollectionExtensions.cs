@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using ElreRia.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ElreRia.Application;
@@ -9,17 +10,17 @@ namespace ElreRia.Application;
 /// </summary>
 public static class ServiceCollectionExtensions
 {
-    public static IServiceCollection AddElreRiaCore(this IServiceCollection services, Infrastructure.AppPaths paths,
+    public static IServiceCollection AddElreRiaCore(this IServiceCollection services, AppPaths paths,
         TimeProvider? clock = null)
     {
         services.AddSingleton(paths);
         services.AddSingleton(clock ?? TimeProvider.System);
         // The factory is a singleton and each method creates its own short-lived context, which
         // allows singleton services to use the database.
-        services.AddDbContextFactory<Infrastructure.ElreRiaDbContext>(o => o.UseSqlite(paths.ConnectionString),
+        services.AddDbContextFactory<ElreRiaDbContext>(o => o.UseSqlite(paths.ConnectionString),
             ServiceLifetime.Singleton);
-        services.AddSingleton<Infrastructure.BackupService>();
-        services.AddSingleton<Infrastructure.DatabaseInitializer>();
+        services.AddSingleton<BackupService>();
+        services.AddSingleton<DatabaseInitializer>();
         services.AddSingleton<UserSession>();
         services.AddSingleton<SettingsService>();
         services.AddSingleton<AuthService>();

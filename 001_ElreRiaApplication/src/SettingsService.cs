@@ -10,7 +10,7 @@ namespace ElreRia.Application;
 /// </summary>
 public sealed class SettingsService : ServiceBase
 {
-    public SettingsService(IDbContextFactory<ElreRiaDbContext> f, UserSession s, TimeProvider c) : base(f, s, c) { }
+    public SettingsService(IDbContextFactory<ElreRiaDbContext> factory, UserSession session, TimeProvider clock) : base(factory, session, clock) { }
 
     public event Action<ShopSettings>? Changed;
 

@@ -1,6 +1,4 @@
-using Microsoft.EntityFrameworkCore;
 using ElreRia.Domain;
-using ElreRia.Infrastructure;
 
 namespace ElreRia.Application;
 

@@ -6,7 +6,7 @@ namespace ElreRia.Application;
 
 public sealed class StockLookupService : ServiceBase
 {
-    public StockLookupService(IDbContextFactory<ElreRiaDbContext> f, UserSession s, TimeProvider c) : base(f, s, c) { }
+    public StockLookupService(IDbContextFactory<ElreRiaDbContext> factory, UserSession session, TimeProvider clock) : base(factory, session, clock) { }
 
     /// <summary>
     /// Returns only active products, sorted by name, with their category, brand, size grid and

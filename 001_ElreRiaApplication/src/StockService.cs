@@ -4,11 +4,11 @@ using ElreRia.Infrastructure;
 
 namespace ElreRia.Application;
 
-public sealed class StockService(IDbContextFactory<ElreRiaDbContext> f, UserSession s, TimeProvider c, SettingsService settings) : ServiceBase(f, s, c)
+public sealed class StockService(IDbContextFactory<ElreRiaDbContext> factory, UserSession session, TimeProvider clock, SettingsService settings) : ServiceBase(factory, session, clock)
 {
     private readonly SettingsService _settings = settings;
 
-    /// <summary>What: ajustement de stock avec mouvement tracé (+entrée, -sortie, ±correction). Why: toute modification de stock = mouvement. Impact: MAJ quantité + StockMovement; permission Stock.</summary>
+    /// <summary>Ajustement de stock avec mouvement tracé (+entrée, -sortie, ±correction) : toute modification de stock = mouvement. MAJ quantité + StockMovement ; permission Stock.</summary>
     public async Task<StockMovement> AdjustAsync(int variantId, StockOperation op, decimal quantity, string reason)
     {
         var user = Session.Require(Permission.Stock);
@@ -72,7 +72,7 @@ public sealed class StockService(IDbContextFactory<ElreRiaDbContext> f, UserSess
                 v.State == StockState.OutOfStock ? "Rupture de stock" : $"Stock faible ({v.Quantity:0.###} ≤ {v.Min:0.###})")).ToList();
     }
 
-    /// <summary>What: valeur totale du stock (Σ quantité × prix d'achat). Why: dashboard + rapports. Impact: aucun.</summary>
+    /// <summary>Valeur totale du stock (Σ quantité × prix d'achat), pour le tableau de bord et les rapports.</summary>
     public async Task<decimal> StockValueAsync()
     {
         await using var db = await DbAsync();

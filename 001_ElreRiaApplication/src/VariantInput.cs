@@ -1,6 +1,3 @@
-using Microsoft.EntityFrameworkCore;
-using ElreRia.Domain;
-
 namespace ElreRia.Application;
 
 /// <summary>
