@@ -303,6 +303,19 @@ public sealed class SaleService : ServiceBase
         return await ProcessReturnAsync(db, user, sale, req, cancel: false);
     }
 
+    /// <summary>
+    /// What returning <paramref name="quantity"/> of the line refunds, also shown on the return screen.
+    /// </summary>
+    public static decimal RefundAmount(SaleLine line, decimal quantity)
+    {
+        // arrondi au centime sur le cumul rendu : les retours successifs d'une ligne totalisent
+        // exactement la ligne, le dernier prend le reliquat
+        var refunded = Money.Round(line.LineTotal * line.ReturnedQuantity / line.Quantity);
+        return quantity == line.Quantity - line.ReturnedQuantity
+            ? line.LineTotal - refunded
+            : Money.Round(line.LineTotal * (line.ReturnedQuantity + quantity) / line.Quantity) - refunded;
+    }
+
     private async Task<SaleReturn> ProcessReturnAsync(ElreRiaDbContext db, User user, Sale sale, ReturnRequest req, bool cancel)
     {
         var lines = req.Lines.Where(l => l.Quantity > 0).ToList();
@@ -331,13 +344,7 @@ public sealed class SaleService : ServiceBase
             // and the proportional amounts below stay within LineTotal.
             if (rl.Quantity > saleLine.Quantity - saleLine.ReturnedQuantity)
                 throw new BusinessException($"Quantité retournée supérieure à la quantité restante pour « {saleLine.DisplayName} ».");
-            var remaining = saleLine.Quantity - saleLine.ReturnedQuantity;
-            // arrondi au centime sur le cumul rendu : les retours successifs d'une ligne totalisent
-            // exactement la ligne, le dernier prend le reliquat
-            var refunded = Money.Round(saleLine.LineTotal * saleLine.ReturnedQuantity / saleLine.Quantity);
-            var amount = rl.Quantity == remaining
-                ? saleLine.LineTotal - refunded
-                : Money.Round(saleLine.LineTotal * (saleLine.ReturnedQuantity + rl.Quantity) / saleLine.Quantity) - refunded;
+            var amount = RefundAmount(saleLine, rl.Quantity);
             saleLine.ReturnedQuantity += rl.Quantity;
             ret.Lines.Add(new SaleReturnLine { SaleLineId = saleLine.Id, VariantId = saleLine.VariantId, Quantity = rl.Quantity, Amount = amount, Restock = rl.Restock });
             ret.RefundAmount += amount;

@@ -46,15 +46,8 @@ namespace ElreRia.Desktop.ViewModels
                 // is skipped so the division cannot fail.
                 if (IsInvalid || Quantity is not { } q || q == 0 || Line.Quantity == 0) return 0;
 
-                var refunded = Money.Round(Line.LineTotal * Line.ReturnedQuantity / Line.Quantity);
-                // When the whole remainder is returned, what is left of the total is restored exactly.
-                if (q == Remaining)
-                    return Line.LineTotal - refunded;
-
-                // As in SaleService.ReturnAsync, the amount returned so far is rounded as a whole and
-                // what was already refunded comes off, so returns made one unit at a time add up to
-                // the line total: 1 of 3 units on 100 refunds 33.33, then 33.34, then 33.33.
-                return Money.Round(Line.LineTotal * (Line.ReturnedQuantity + q) / Line.Quantity) - refunded;
+                // The service's own computation, so the screen shows what the return will refund.
+                return SaleService.RefundAmount(Line, q);
             }
         }
 
